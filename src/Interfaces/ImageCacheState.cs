@@ -1,0 +1,9 @@
+namespace PyramidRenderer
+{
+	public enum ImageCacheState
+	{
+		DoesNotExist,
+		NotCached,
+		Cached
+	}
+}

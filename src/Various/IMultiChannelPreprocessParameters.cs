@@ -1,0 +1,9 @@
+using System.Collections.Generic;
+
+namespace PyramidRenderer.Various
+{
+	public interface IMultiChannelPreprocessParameters : IPreprocessParameters
+	{
+		IList<IChannelPreprocessParameters> Channels { get; }
+	}
+}
