@@ -1,0 +1,67 @@
+using System;
+using Perseus.Base.Types;
+using PyramidRenderer.Types;
+using Xunit;
+
+namespace PyramidRenderer.Tests
+{
+	public class TypesTests
+	{
+		[Fact]
+		public void RangeComparerComparesInUlpsAndWithAbsolutePrecision()
+		{
+			double one = 1.0;
+			double nextAfterOne = BitConverter.Int64BitsToDouble(BitConverter.DoubleToInt64Bits(one) + 3);
+			Assert.Equal(0, RangeComparer.Compare(one, nextAfterOne));
+			Assert.Equal(-1, RangeComparer.Compare(one, nextAfterOne, 2));
+			Assert.Equal(1, RangeComparer.Compare(nextAfterOne, one, 2));
+			// A sign change is measured across zero, not as a huge bit difference.
+			Assert.Equal(0, RangeComparer.Compare(double.Epsilon, -double.Epsilon, 2));
+			Assert.Equal(1, RangeComparer.Compare(1e-300, -1e-300, 2));
+
+			var comparer = new RangeComparer();
+			Assert.Equal(0, comparer.Compare(1.0, 1.05, 0.1));
+			Assert.Equal(-1, comparer.Compare(1.0, 1.2, 0.1));
+			Assert.Equal(1, comparer.Compare(1.2, 1.0, 0.1));
+
+			Assert.Equal(0, comparer.Compare((object)null, null));
+			Assert.Equal(-1, comparer.Compare(null, (object)1.0));
+			Assert.Equal(1, comparer.Compare((object)1.0f, null));
+			Assert.Throws<ArgumentException>(() => comparer.Compare((object)1.0, (object)1.0f));
+			Assert.Throws<ArgumentException>(() => comparer.Compare(null, (object)"x"));
+		}
+
+		[Fact]
+		public void LengthConvertsParsesComparesAndPrints()
+		{
+			Assert.Equal(1500, new Length(1.5, Length.LengthUnit.Millimeters).Micrometers, 9);
+			Assert.Throws<NotImplementedException>(() => new Length(1, Length.LengthUnit.None));
+
+			Length? parsed;
+			Assert.True(Length.TryParse("2.5 um", Length.LengthUnit.Meters, out parsed));
+			Assert.Equal(2.5e-6, parsed.Value.Meters, 15);
+			Assert.True(Length.TryParse("3", Length.LengthUnit.Nanometers, out parsed));
+			Assert.Equal(3, parsed.Value.Nanometers, 9);
+			Assert.False(Length.TryParse("3 km", Length.LengthUnit.Meters, out parsed));
+			Assert.Null(parsed);
+
+			Length.LengthUnit unit;
+			Assert.True(Length.TryParseUnit(" PM ", out unit));
+			Assert.Equal(Length.LengthUnit.Picometers, unit);
+			Assert.False(Length.TryParseUnit("inch", out unit));
+			Assert.Equal(Length.LengthUnit.None, unit);
+
+			var a = Length.FromMicrometers(1);
+			var b = Length.FromNanometers(1000.4);
+			Assert.True(a != b);
+			Assert.Equal(0, Length.Compare(a, b, Length.FromNanometers(0.5)));
+			Assert.Equal(-1, Length.Compare(a, b, Length.Epsilon));
+			Assert.True(a + Length.FromMicrometers(1) == Length.FromMicrometers(2));
+
+			Assert.Equal("2 m", Length.FromMeters(2).ToString());
+			Assert.Equal("12 µm", Length.FromMicrometers(12).ToString());
+			Assert.Equal("-5 nm", Length.FromNanometers(-5).ToString());
+			Assert.Equal("0 pm", Length.Empty.ToString());
+		}
+	}
+}
