@@ -536,7 +536,7 @@ namespace PyramidRenderer
             Rectangle interPret = imageRegion;
             interPret.Intersect(srcRect);
             bool containsRegion = !RegionIsEmpty(interPret);
-            if (containsRegion && imageExistence != ImageCacheState.NoImage)
+            if (containsRegion && imageExistence != ImageCacheState.DoesNotExist)
             {
                 //process hi-res images
                 Matrix screenToImage = new Matrix(srcRect, destPoints);
@@ -741,7 +741,7 @@ namespace PyramidRenderer
 
         public void Read(Bitmap targetImage)
         {
-            if (imageProvider.CheckImage(level, column, row, true) != ImageCacheState.NoImage)
+            if (imageProvider.CheckImage(level, column, row, true) != ImageCacheState.DoesNotExist)
             {
                 using (Reference<Bitmap> myRef = imageProvider.GetImage(level, column, row, true))
                 {
@@ -775,7 +775,7 @@ namespace PyramidRenderer
         public void Read(Rectangle selectionRect, int fullResLevel, Bitmap targetImage)
         {
             ImageCacheState imageExistence = imageProvider.CheckImage(level, column, row, true);
-            if (imageRegion.IntersectsWith(selectionRect) && imageExistence != ImageCacheState.NoImage)
+            if (imageRegion.IntersectsWith(selectionRect) && imageExistence != ImageCacheState.DoesNotExist)
             {
                 if (level < fullResLevel)
                 {

@@ -3,7 +3,6 @@ using System.Drawing;
 using System.Drawing.Imaging;
 using System.Windows;
 using Rendario.Common.Cache;
-using Rendario.Common.Extensions;
 using Rendario.Logging;
 using PyramidRenderer.Types;
 

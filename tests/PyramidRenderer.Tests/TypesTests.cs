@@ -63,5 +63,56 @@ namespace PyramidRenderer.Tests
 			Assert.Equal("-5 nm", Length.FromNanometers(-5).ToString());
 			Assert.Equal("0 pm", Length.Empty.ToString());
 		}
+
+		[Fact]
+		public void AngleConvertsAddsAndCompares()
+		{
+			var right = new Angle(90, Angle.AngleUnit.Degrees);
+			Assert.Equal(Math.PI / 2, right.Radians, 12);
+			Assert.True(right + right == Angle.FromRadians(Math.PI));
+			Assert.True(right != Angle.Empty);
+			Assert.True(right.Equals(Angle.FromRadians(Math.PI / 2)));
+			Assert.Equal("90°", right.ToString());
+		}
+
+		[Fact]
+		public void PositionComparesCommonComponentsWithPrecisionAndAdds()
+		{
+			var a = new Position(Length.FromMicrometers(10), Length.FromMicrometers(20), r: Angle.FromRadians(1));
+			var near = new Position(Length.FromMicrometers(10.4), Length.FromMicrometers(20), Length.FromMicrometers(5), Angle.FromRadians(1.0005));
+
+			Assert.True(Position.Compare(a, near, Length.FromMicrometers(0.5)));
+			Assert.False(Position.Compare(a, near, Length.FromMicrometers(0.1)));
+			Assert.False(Position.Compare(a, near, Length.FromMicrometers(0.5), Angle.FromRadians(0.0001)));
+			// Z is only on one side: compared only when the left operand has it.
+			Assert.False(Position.Compare(near, a, Length.FromMicrometers(0.5)));
+			Assert.False(Position.Compare(a, new Position(Length.FromMicrometers(10), Length.FromMicrometers(20)), Angle.FromRadians(1)));
+
+			var sum = a.Add(new Position(Length.FromMicrometers(1), z: Length.FromMicrometers(2)));
+			Assert.True(sum.X == Length.FromMicrometers(11));
+			Assert.True(sum.Y == Length.FromMicrometers(20));
+			Assert.True(sum.Z == Length.FromMicrometers(2));
+			Assert.True(sum.R == Angle.FromRadians(1));
+			Assert.Null(sum.AT);
+
+			var xy = a.AddXY(near);
+			Assert.Equal(20.4, xy.X.Value.Micrometers, 9);
+			Assert.Null(xy.Z);
+			Assert.True(xy.R == a.R);
+			Assert.Equal("[X:10 µm; Y:20 µm; R:57.2958°]", a.ToString());
+		}
+
+		[Fact]
+		public void DecimalComparesToDecimalPlacesAndWithinDelta()
+		{
+			Assert.True(PyramidRenderer.Types.Decimal.DoubleEqualsWithPrecision(0.123451, 0.123459, 5));
+			Assert.False(PyramidRenderer.Types.Decimal.DoubleEqualsWithPrecision(0.12345, 0.12347, 5));
+			Assert.True(PyramidRenderer.Types.Decimal.DoubleEqualsWithPrecision(1.004, 1.0, 2));
+			Assert.False(PyramidRenderer.Types.Decimal.DoubleEqualsWithPrecision(1.0, 1.011, 2));
+			Assert.True(PyramidRenderer.Types.Decimal.DoubleEqualsWithPrecision(-1.0, -1.0, 12));
+
+			Assert.True(PyramidRenderer.Types.Decimal.DoubleEqualsWithDelta(0.1 + 0.2, 0.3));
+			Assert.False(PyramidRenderer.Types.Decimal.DoubleEqualsWithDelta(0.5, 0.5 + 1e-9));
+		}
 	}
 }

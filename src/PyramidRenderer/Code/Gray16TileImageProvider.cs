@@ -5,10 +5,8 @@ using System.Windows;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
 
-using PyramidRenderer.Progressive;
 using PyramidRenderer.Various;
 using PyramidRenderer.Utils;
-using PyramidRenderer.DataModification;
 
 using Size = System.Drawing.Size;
 

@@ -8,7 +8,6 @@ using System.Windows.Media.Imaging;
 
 using ImageUtilities = PyramidRenderer.Utils.ImageUtilities;
 
-using PyramidRenderer.Progressive;
 using PyramidRenderer.Various;
 
 using Size = System.Drawing.Size;

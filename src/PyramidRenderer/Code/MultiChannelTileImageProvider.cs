@@ -7,11 +7,8 @@ using System.IO;
 using System.Windows;
 using System.Windows.Media;
 
-using Rendario.Common;
-using PyramidRenderer.Progressive;
 using PyramidRenderer.Various;
 using PyramidRenderer.Utils;
-using PyramidRenderer.DataModification;
 
 using Size = System.Drawing.Size;
 

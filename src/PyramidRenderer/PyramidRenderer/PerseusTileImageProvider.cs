@@ -203,9 +203,9 @@ namespace PyramidRenderer
                         exitRequested = true;
                         break;
                     case 1:
+                        ImageLoadRequest imageLoadRequest;
                         do
                         {
-                            ImageLoadRequest imageLoadRequest;
                             lock (imageLoadRequestQueue)
                             {
                                 imageLoadRequest = imageLoadRequestQueue.GetLast();

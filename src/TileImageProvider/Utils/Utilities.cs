@@ -36,7 +36,7 @@ namespace PyramidRenderer
 			}
 		}
 
-		public static System.Drawing.Imaging.PixelFormat ConvertPixelFormat(System.Windows.Media.PixelFormat pixelFormat)
+		public static System.Drawing.Imaging.PixelFormat ConvertPixelFormat(this System.Windows.Media.PixelFormat pixelFormat)
 		{
 			if (pixelFormat == PixelFormats.Pbgra32)
 			{
@@ -107,7 +107,7 @@ namespace PyramidRenderer
 			return dwPal;
 		}
 
-		public static BitmapPalette ConvertPalette(System.Drawing.Imaging.ColorPalette palette)
+		public static BitmapPalette ConvertPalette(this System.Drawing.Imaging.ColorPalette palette)
 		{
 			if (palette == null || palette.Entries.Length == 0)
 				return null;
@@ -121,7 +121,7 @@ namespace PyramidRenderer
 			return new BitmapPalette(wpfColors);
 		}
 
-		public static System.Windows.Media.Imaging.BitmapSource GetBitmapSource(Image sourceImage)
+		public static System.Windows.Media.Imaging.BitmapSource GetBitmapSource(this Image sourceImage)
 		{
 			var bitmapData = ((Bitmap)sourceImage).LockBits(new Rectangle(0, 0, sourceImage.Width, sourceImage.Height), ImageLockMode.ReadOnly, sourceImage.PixelFormat);
 			try
@@ -134,7 +134,7 @@ namespace PyramidRenderer
 			}
 		}
 
-		public static System.Drawing.Bitmap GetBitmap(System.Windows.Media.Imaging.BitmapSource bitmapSource)
+		public static System.Drawing.Bitmap GetBitmap(this System.Windows.Media.Imaging.BitmapSource bitmapSource)
 		{
 			var bitmap = new System.Drawing.Bitmap(bitmapSource.PixelWidth, bitmapSource.PixelHeight, ConvertPixelFormat(bitmapSource.Format));
 			var data = bitmap.LockBits(new System.Drawing.Rectangle(0, 0, bitmap.Width, bitmap.Height), ImageLockMode.ReadWrite, bitmap.PixelFormat);
@@ -148,7 +148,7 @@ namespace PyramidRenderer
 			return bitmap;
 		}
 
-		public static void CopyToBitmap(System.Windows.Media.Imaging.BitmapSource bitmapSource, System.Drawing.Bitmap bitmap)
+		public static void CopyToBitmap(this System.Windows.Media.Imaging.BitmapSource bitmapSource, System.Drawing.Bitmap bitmap)
 		{
 			var data = bitmap.LockBits(new System.Drawing.Rectangle(0, 0, bitmap.Width, bitmap.Height), ImageLockMode.ReadWrite, bitmap.PixelFormat);
 			bitmapSource.CopyPixels(Int32Rect.Empty, data.Scan0, data.Stride * bitmap.Height, data.Stride);

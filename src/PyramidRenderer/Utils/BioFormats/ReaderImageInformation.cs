@@ -2,7 +2,6 @@ using BitMiracle.LibTiff.Classic;
 using Rendario.Types;
 using Rendario.Utils;
 using PyramidRenderer.Types;
-using PyramidRenderer.Utils.Tiff;
 using System;
 using System.Collections.Generic;
 using System.IO;

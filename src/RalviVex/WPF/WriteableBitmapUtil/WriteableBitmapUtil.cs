@@ -5,7 +5,7 @@ namespace System.Windows.Media.Imaging
 {
     public static class WriteableBitmapUtil
     {
-        public static unsafe WriteableBitmap BilinearShrinkHalfSize(WriteableBitmap bmp, bool zeroIsTransparent = false)
+        public static unsafe WriteableBitmap BilinearShrinkHalfSize(this WriteableBitmap bmp, bool zeroIsTransparent = false)
         {
             int pixelSizeBytes = bmp.Format.BitsPerPixel / 8;
 

@@ -89,7 +89,7 @@ namespace PyramidRenderer.Utils
         /// <summary>
         /// Returns properly aligned stride (width of a row in bytes)
         /// </summary>
-        public static int GetStride(int width, System.Windows.Media.PixelFormat format)
+        public static int GetStride(this int width, System.Windows.Media.PixelFormat format)
         {
             switch (format.BitsPerPixel)
             {
