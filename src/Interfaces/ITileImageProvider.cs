@@ -4,7 +4,7 @@ using System.Drawing;
 using System.Drawing.Imaging;
 using System.IO;
 using System.IO.Compression;
-using Rendario.Common.Cache;
+using Fei.Common.Cache;
 using PyramidRenderer.Types;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;

@@ -7,7 +7,7 @@ using System.Linq;
 using System.Threading;
 using System.Xml;
 using System.Diagnostics;
-using Rendario.Logging;
+using Fei.Logging;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using System.Drawing.Imaging;

@@ -6,7 +6,7 @@ using System.Drawing.Drawing2D;
 using System.Drawing.Imaging;
 using System.Windows.Media.Imaging;
 
-using Rendario.Common.Cache;
+using Fei.Common.Cache;
 
 using Int32Rect = System.Windows.Int32Rect;
 using PixelFormat = System.Windows.Media.PixelFormat;

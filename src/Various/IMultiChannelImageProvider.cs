@@ -2,8 +2,8 @@ using System;
 using System.Drawing;
 using System.Drawing.Imaging;
 using System.Windows;
-using Rendario.Common.Cache;
-using Rendario.Logging;
+using Fei.Common.Cache;
+using Fei.Logging;
 using PyramidRenderer.Types;
 
 namespace PyramidRenderer.Various

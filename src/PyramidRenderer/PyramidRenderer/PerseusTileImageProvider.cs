@@ -1,5 +1,5 @@
-using Rendario.Common.Cache;
-using Rendario.Logging;
+using Fei.Common.Cache;
+using Fei.Logging;
 using Rendario.Types;
 using PyramidRenderer.Utils;
 using PyramidRenderer.Various;

@@ -6,7 +6,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
-using Rendario.Logging;
+using Fei.Logging;
 using PyramidRenderer.Shaders;
 using PyramidRenderer.Utils;
 

@@ -1,5 +1,5 @@
 using PyramidRenderer.Types;
-using Rendario.Logging;
+using Fei.Logging;
 using System.Windows.Media;
 using System.Drawing;
 using System.IO;
