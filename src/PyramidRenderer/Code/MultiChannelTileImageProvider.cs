@@ -28,7 +28,7 @@ namespace PyramidRenderer
 		{
 			this.numChannels = numChannels;
 			this.PyramidDataSubfolder = pyramidDataSubfolder;
-			this.filePathTemplate = filePathTemplate;
+			this.FilePathTemplate = this.filePathTemplate = filePathTemplate;
 			this.pyramidFolderNameFormat = pyramidFolderNameFormat;
 			Initialize();
 		}
