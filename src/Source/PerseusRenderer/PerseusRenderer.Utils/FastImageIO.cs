@@ -188,7 +188,7 @@ namespace PyramidRenderer.Utils {
           ret = PixelFormats.Gray16;
           break;
         case Imaging.PixelFormat.Format24bppRgb:
-          ret = PixelFormats.Rgb24;
+          ret = PixelFormats.Bgr24;
           break;
         case Imaging.PixelFormat.Format32bppArgb:
           ret = PixelFormats.Bgra32;

@@ -232,7 +232,7 @@ namespace PyramidRenderer.Utils
             for (int line = height - 1; line >= 0; line--)
             {
                 System.Runtime.InteropServices.Marshal.Copy(buffer, line * stride, destPtr, stride);
-                destPtr += stride; // Get new dest rectangle line pointer
+                destPtr += wb.Stride; // Get new dest rectangle line pointer
             }
 
             // Create the ImagePart

@@ -179,7 +179,7 @@ namespace PyramidRenderer.Utils
         {
             using (ImageFileHelper sourceFile = new ImageFileHelper(imageFilePath))
             {
-                if (Decimal.DoubleEqualsWithPrecision(sourceFile.PixelWidth, bitmap.Width, FloatingPointComparaisonTolerance) || Decimal.DoubleEqualsWithPrecision(sourceFile.PixelHeight, bitmap.Height, FloatingPointComparaisonTolerance) || sourceFile.PixelFormat != bitmap.Format)
+                if (!Decimal.DoubleEqualsWithPrecision(sourceFile.PixelWidth, bitmap.Width, FloatingPointComparaisonTolerance) || !Decimal.DoubleEqualsWithPrecision(sourceFile.PixelHeight, bitmap.Height, FloatingPointComparaisonTolerance) || sourceFile.PixelFormat != bitmap.Format)
                     return false;
 
                 foreach (ImageFileHelper.ImagePart part in sourceFile.GetImageParts())
