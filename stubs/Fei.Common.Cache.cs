@@ -18,12 +18,9 @@ namespace Fei.Common.Cache
 		public SharedDisposable(T resource, Guid id)
 		{
 			Resource = resource;
-			Id = id;
 		}
 
 		public T Resource { get; }
-
-		public Guid Id { get; }
 
 		public Reference<T> AddReference()
 		{

@@ -133,12 +133,12 @@ namespace PyramidRenderer
 
         protected abstract ImageRenderer CreateImageRenderer(int level, int column, int row);
 
-        private IEnumerable<string> FilesRequired(int level, int column, int row)
+        private IEnumerable<string> FilesRequired(ImageRenderer request)
         {
             // Without preprocess parameters a renderer can't tell which files it needs yet.
             if (PreprocessParameters == null)
                 return Enumerable.Empty<string>();
-            return CreateImageRenderer(level, column, row).GetFilesRequired().Select(file => file.Item1);
+            return request.GetFilesRequired().Select(file => file.Item1);
         }
 
         /// <summary>
@@ -146,7 +146,7 @@ namespace PyramidRenderer
         /// </summary>
         protected PixelFormat GetImageFormat(int level, int column, int row)
         {
-            foreach (var file in FilesRequired(level, column, row))
+            foreach (var file in FilesRequired(CreateImageRenderer(level, column, row)))
             {
                 int width, height;
                 PixelFormat pixelFormat;
@@ -323,7 +323,7 @@ namespace PyramidRenderer
                 if (compoundImageCache.IsCached(request.Key) && (invalidOk || !compoundImageCache.IsInvalid(request.Key)))
                     return ImageCacheState.Cached;
             }
-            return FilesRequired(level, column, row).Any(File.Exists) ? ImageCacheState.NotCached : ImageCacheState.DoesNotExist;
+            return FilesRequired(request).Any(File.Exists) ? ImageCacheState.NotCached : ImageCacheState.DoesNotExist;
         }
 
         /// <summary>
