@@ -43,7 +43,7 @@ namespace PyramidExample
 				}
 			}
 
-			Console.WriteLine("Open {0} to view the pyramid.", Path.Combine(outputFolder, "HDView.htm"));
+			Console.WriteLine("To view the pyramid, serve {0} (e.g. python3 -m http.server in it) and open HDView.htm from there.", outputFolder);
 			return 0;
 		}
 	}

@@ -80,15 +80,26 @@ namespace PyramidRenderer.Tests
 				Assert.True(cache.IsInvalid("moved"));
 				Assert.False(cache.Move("b", "c"));
 
-				Assert.True(cache.Swap("b", "c"));
+				using (var b = cache.Get("b"))
+				using (var c = cache.Get("c"))
+				{
+					Assert.True(cache.Swap("b", "c"));
+					using (var swappedB = cache.Get("b"))
+					using (var swappedC = cache.Get("c"))
+					{
+						Assert.Same(c.Resource, swappedB.Resource);
+						Assert.Same(b.Resource, swappedC.Resource);
+					}
+				}
 				Assert.True(cache.Remove("moved"));
 				Assert.False(cache.IsInvalid("moved"));
 				Assert.False(cache.Remove("moved"));
 
 				cache.InvalidateAll();
 				Assert.True(cache.IsInvalid("b") && cache.IsInvalid("c"));
-				cache.Add("d", NewBitmap());
-				Assert.False(cache.IsInvalid("d"));
+				cache.Invalidate("moved");
+				cache.Add("moved", NewBitmap());
+				Assert.False(cache.IsInvalid("moved"));
 				cache.Clear();
 				Assert.False(cache.IsInvalid("b"));
 				Assert.Empty(cache.Keys);

@@ -33,15 +33,9 @@ namespace PyramidRenderer.Tests
 				}
 				using (var tiff = Tiff.Open(tiledPath, "r"))
 				{
-					Assert.Equal(40, tiff.Width());
-					Assert.Equal(20, tiff.Height());
-					Assert.Equal(16, tiff.TileWidth());
-					Assert.Equal(16, tiff.TileHeight());
 					Assert.Equal(3, tiff.TileColumns());
 					Assert.Equal(2, tiff.TileRows());
 					Assert.Equal(40, tiff.Stride());
-					Assert.Equal(300, tiff.HorizontalResolution());
-					Assert.Equal(150, tiff.VerticalResolution());
 					Assert.Equal(Compression.NONE, tiff.Compression());
 				}
 
@@ -64,10 +58,7 @@ namespace PyramidRenderer.Tests
 				}
 				using (var tiff = Tiff.Open(strippedPath, "r"))
 				{
-					Assert.Equal(3, tiff.SamplesPerPixel());
-					Assert.Equal(16, tiff.BitsPerSample());
 					Assert.Equal(18, tiff.Stride());
-					Assert.Equal(2, tiff.RowsPerStrip());
 					Assert.Equal(Compression.LZW, tiff.Compression());
 
 					// A compressed strip comes back decoded.

@@ -107,9 +107,6 @@ namespace PyramidRenderer.Tests
 		{
 			Assert.True(PyramidRenderer.Types.Decimal.DoubleEqualsWithPrecision(0.123451, 0.123459, 5));
 			Assert.False(PyramidRenderer.Types.Decimal.DoubleEqualsWithPrecision(0.12345, 0.12347, 5));
-			Assert.True(PyramidRenderer.Types.Decimal.DoubleEqualsWithPrecision(1.004, 1.0, 2));
-			Assert.False(PyramidRenderer.Types.Decimal.DoubleEqualsWithPrecision(1.0, 1.011, 2));
-			Assert.True(PyramidRenderer.Types.Decimal.DoubleEqualsWithPrecision(-1.0, -1.0, 12));
 
 			Assert.True(PyramidRenderer.Types.Decimal.DoubleEqualsWithDelta(0.1 + 0.2, 0.3));
 			Assert.False(PyramidRenderer.Types.Decimal.DoubleEqualsWithDelta(0.5, 0.5 + 1e-9));

@@ -265,7 +265,11 @@ namespace PyramidRenderer
                 var bitmap = File.Exists(fileName) ? FastImageIO.LoadImage(fileName) : CreateBlankInputImage();
                 cache.Remove(fileName);
                 cache.Add(fileName, bitmap);
-                return cache.Get(fileName) ?? new SharedDisposable<Bitmap>(bitmap, Guid.NewGuid()).AddReference();
+                var cached = cache.Get(fileName);
+                if (cached != null)
+                    return cached;
+                using (var shared = new SharedDisposable<Bitmap>(bitmap, Guid.NewGuid()))
+                    return shared.AddReference();
             }
         }
 
@@ -289,11 +293,9 @@ namespace PyramidRenderer
             var request = CreateImageRenderer(level, column, row);
             lock (imageLoadRequestQueue)
             {
-                if (imageLoadRequestQueue.Get(request.Key) == null)
-                {
-                    imageLoadRequestQueue.Add(request);
-                    IsBusy = true;
-                }
+                imageLoadRequestQueue.Remove(request.Key);
+                imageLoadRequestQueue.Add(request);
+                IsBusy = true;
             }
         }
 
