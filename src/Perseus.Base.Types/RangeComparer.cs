@@ -116,8 +116,8 @@ namespace Perseus.Base.Types
         /// <param name="compareToValue"></param>
         public static int Compare(float value, float compareToValue)
         {
-            long difference;
-            return Compare((double)value, (double)compareToValue, RangeComparer.DefaultTolerance, out difference);
+            int difference;
+            return Compare(value, compareToValue, RangeComparer.DefaultTolerance, out difference);
         }
 
         /// <summary>

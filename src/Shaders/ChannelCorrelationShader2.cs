@@ -230,8 +230,8 @@ namespace PyramidRenderer.Shaders
         internal BitmapSource GetOutputBitmapSource()
         {
             var sourceRect = new Int32Rect(0, 0, this.width, this.height);
-            var bm = new WriteableBitmap((int)(this.width * this.dpiX / WPF_DPI_X),
-                                         (int)(this.height * this.dpiY / WPF_DPI_Y),
+            var bm = new WriteableBitmap(this.width,
+                                         this.height,
                                          this.dpiX,
                                          this.dpiY,
                                          PixelFormats.Pbgra32,

@@ -32,7 +32,7 @@ namespace PyramidRenderer.Types
 		/// <summary>
 		/// Epsilon constant is a very small length to avoid rounding errors
 		/// </summary>
-		public static Length Epsilon = new Length(double.Epsilon, LengthUnit.Meters);
+		public static Length Epsilon = new Length(1e-15, LengthUnit.Meters);
 
 		#endregion
 
@@ -207,7 +207,7 @@ namespace PyramidRenderer.Types
 
 		public static Length operator /(int a, Length b)
 		{
-			return Length.FromMeters(b.Meters / a);
+			return Length.FromMeters(a / b.Meters);
 		}
 
 		public static Length operator *(Length a, double b)
@@ -227,7 +227,7 @@ namespace PyramidRenderer.Types
 
 		public static Length operator /(double a, Length b)
 		{
-			return Length.FromMeters(b.Meters / a);
+			return Length.FromMeters(a / b.Meters);
 		}
 
 		public static double operator /(Length a, Length b)

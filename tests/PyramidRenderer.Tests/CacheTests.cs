@@ -106,6 +106,50 @@ namespace PyramidRenderer.Tests
 			}
 		}
 
+		private static bool IsDisposed(Bitmap bitmap)
+		{
+			try
+			{
+				return bitmap.Width < 0;
+			}
+			catch (ArgumentException)
+			{
+				return true;
+			}
+		}
+
+		[Fact]
+		public void RemoveEvictionClearAndDisposeReleaseItemsOnceNoReferenceHoldsThem()
+		{
+			var cache = CacheWith(2, "a", "b");
+			Bitmap a, b;
+			using (var reference = cache.Get("a"))
+			{
+				a = reference.Resource;
+				Assert.True(cache.Remove("a"));
+				Assert.False(IsDisposed(a));
+			}
+			Assert.True(IsDisposed(a));
+
+			using (var reference = cache.Get("b"))
+				b = reference.Resource;
+			Thread.Sleep(15);
+			cache.Add("c", NewBitmap());
+			cache.Add("d", NewBitmap());
+			Assert.False(cache.IsCached("b"));
+			Assert.True(IsDisposed(b));
+
+			Bitmap c, d;
+			using (var reference = cache.Get("c"))
+				c = reference.Resource;
+			cache.Clear();
+			Assert.True(IsDisposed(c));
+
+			cache.Add("d", d = NewBitmap());
+			cache.Dispose();
+			Assert.True(IsDisposed(d));
+		}
+
 		[Fact]
 		public void AllocateFullCapacityFillsTheCacheWithBlankTilesOfItsFormat()
 		{

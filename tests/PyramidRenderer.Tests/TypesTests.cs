@@ -18,6 +18,11 @@ namespace PyramidRenderer.Tests
 			// A sign change is measured across zero, not as a huge bit difference.
 			Assert.Equal(0, RangeComparer.Compare(double.Epsilon, -double.Epsilon, 2));
 			Assert.Equal(1, RangeComparer.Compare(1e-300, -1e-300, 2));
+			// Floats are measured in float ULPs.
+			float oneF = 1f;
+			float nextAfterOneF = BitConverter.ToSingle(BitConverter.GetBytes(BitConverter.ToInt32(BitConverter.GetBytes(oneF), 0) + 3), 0);
+			Assert.Equal(0, RangeComparer.Compare(oneF, nextAfterOneF));
+			Assert.Equal(-1, RangeComparer.Compare(oneF, nextAfterOneF, 2));
 
 			var comparer = new RangeComparer();
 			Assert.Equal(0, comparer.Compare(1.0, 1.05, 0.1));
@@ -57,6 +62,11 @@ namespace PyramidRenderer.Tests
 			Assert.Equal(0, Length.Compare(a, b, Length.FromNanometers(0.5)));
 			Assert.Equal(-1, Length.Compare(a, b, Length.Epsilon));
 			Assert.True(a + Length.FromMicrometers(1) == Length.FromMicrometers(2));
+			// Rounding in arithmetic doesn't make lengths unequal, a picometer does.
+			Assert.True(Length.FromMillimeters(0.1) + Length.FromMillimeters(0.2) == Length.FromMillimeters(0.3));
+			Assert.True(Length.FromPicometers(1) != Length.FromPicometers(2));
+			Assert.Equal(0.5, (2.0 / Length.FromMeters(4)).Meters, 12);
+			Assert.Equal(0.25, (1 / Length.FromMeters(4)).Meters, 12);
 
 			Assert.Equal("2 m", Length.FromMeters(2).ToString());
 			Assert.Equal("12 µm", Length.FromMicrometers(12).ToString());

@@ -937,7 +937,7 @@ namespace PyramidRenderer
 
             if (transformedBitmapBuffer.Format != Format)
             {
-                if (formatBitmapBuffer == null || !formatBitmapBuffer.CheckAccess())
+                if (formatBitmapBuffer == null || !formatBitmapBuffer.CheckAccess() || formatBitmapBuffer.Source != transformedBitmapBuffer)
                 {
                     formatBitmapBuffer = new FormatConvertedBitmap();
                     formatBitmapBuffer.BeginInit();

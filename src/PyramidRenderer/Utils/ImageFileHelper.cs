@@ -239,6 +239,8 @@ namespace PyramidRenderer.Utils
 			splitColorChannels = false;
 			ChannelColors = new Color[] { Colors.White };
 			Progress = 0.0;
+			tiff?.Dispose();
+			tiff = null;
 			this.filename = filename;
 			string fileExtension = Path.GetExtension(filename).ToLower();
 			bool useTiffParser = false;

@@ -394,6 +394,7 @@ namespace PyramidRenderer.Various
             {
                 this.GetType().GetProperty(property.Name).SetValue(this, property.GetValue(parameters, null), null);
             }
+            ColorMaps = parameters.ColorMaps?.ToList();
         }
 
         public override bool Equals(object obj)

@@ -115,9 +115,9 @@ namespace PyramidRenderer.Various {
       /// <summary>
       /// Disposes the object.
       /// </summary>
-      /// <param name="disposing">Only when this flag is false, the shared resource is disposed.</param>
+      /// <param name="disposing">Only when this flag is true, the shared resource is disposed.</param>
       public void Dispose(bool disposing) {
-        if (!disposing) {
+        if (disposing) {
           sharedDisposable.Dispose();
           return;
         }
@@ -197,6 +197,9 @@ namespace PyramidRenderer.Various {
     public void Clear() {
 
       lock (cacheSyncRoot) {
+        foreach (KeyValuePair<string, CacheEntry> pair in cache) {
+          pair.Value.Dispose();
+        }
         cache.Clear();
         CurrentCacheSize = 0;
 

@@ -141,7 +141,7 @@ namespace PyramidRenderer
 			bitmapSource.CopyPixels(Int32Rect.Empty, data.Scan0, data.Stride * bitmap.Height, data.Stride);
 			bitmap.UnlockBits(data);
 
-			var palette = ConvertPalette(bitmapSource.Palette);
+			var palette = ConvertPalette(bitmapSource.Palette) ?? (bitmapSource.Format == PixelFormats.Gray8 ? Utils.ImageUtilities.CreateGrayscalePalette() : null);
 			if (palette != null)
 				bitmap.Palette = palette;
 

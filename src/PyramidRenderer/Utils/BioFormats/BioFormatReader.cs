@@ -541,7 +541,8 @@ namespace PyramidRenderer.Utils.BioFormats
             string command = GetDataRequestCommand(seriesId, x, width, y, height, z, timeId, channelId, JavaInternalBufferSizeMB);
             WriteToStandardOutput(command);
 
-            return ReadStandardOutput(imageDataBuffer);
+            int dataSize = width * height * imageInfos[seriesId].PixelTypeSize * imageInfos[seriesId].ColorChannels * (channelId >= 0 ? 1 : imageInfos[seriesId].Channels);
+            return ReadStandardOutput(imageDataBuffer, Math.Min(dataSize, imageDataBuffer.Length));
         }
 
         private string GetDataRequestCommand(int seriesId, int x, int width, int y, int height, int z, int timeId, int channelId, int internalBufferSizeMB)
@@ -576,7 +577,7 @@ namespace PyramidRenderer.Utils.BioFormats
                 return command;
             });
         }
-        private byte[] ReadStandardOutput(byte[] buffer)
+        private byte[] ReadStandardOutput(byte[] buffer, int count)
         {
             if (ReaderProcess.HasExited)
             {
@@ -585,7 +586,11 @@ namespace PyramidRenderer.Utils.BioFormats
 
             return WaitForWithTimeout(() =>
             {
-                ReaderProcess.StandardOutput.BaseStream.Read(buffer, 0, buffer.Length);
+                int bytesRead = 0, bytesCount;
+                while (bytesRead < count && (bytesCount = ReaderProcess.StandardOutput.BaseStream.Read(buffer, bytesRead, count - bytesRead)) > 0)
+                {
+                    bytesRead += bytesCount;
+                }
                 return buffer;
             });
 

@@ -441,8 +441,8 @@ namespace PyramidRenderer.Utils.BioFormats
         {
             var unit = UnitDefinition.Find<LinearUnit>(LenghUnit);
             return unit == null
-                ? TypesLength.FromMicrometers(DimXYZReal[1]).Meters
-                : new Rendario.Types.Length(DimXYZReal[1], unit).RawValue;
+                ? TypesLength.FromMicrometers(DimXYZReal[1]).Millimeters
+                : new Rendario.Types.Length(DimXYZReal[1], unit).GetValue(LinearUnit.Millimeters);
         }
         private void LookForLifDimensions()
         {

@@ -15,6 +15,7 @@ namespace System.Windows.Media.Imaging
             try
             { 
                 BilinearShrinkHalfSize((byte*)(void*)bmp.BackBuffer, (byte*)(void*)bmp2.BackBuffer, bmp.PixelWidth, bmp.PixelHeight, pixelSizeBytes, bmp.BackBufferStride, zeroIsTransparent);
+                bmp2.AddDirtyRect(new Int32Rect(0, 0, bmp2.PixelWidth, bmp2.PixelHeight));
             }
             finally
             {

@@ -210,7 +210,7 @@ namespace PyramidRenderer.Utils {
 
       BitmapEncoder ret;
 
-      switch (Path.GetExtension(extension)) {
+      switch (Path.GetExtension(extension).ToLower()) {
 
         case ".gif":
           ret = new GifBitmapEncoder();

@@ -348,7 +348,9 @@ namespace PyramidRenderer.Utils
                     rgba = destImage.GetWriteAccess<System.Drawing.Color>();
                     dest = rgba.Ptr(destImage.Descriptor.Offset);
                 }
-                else if (destImage.Descriptor.Encoding == RawImage.Encoding.RGB && destImage.Descriptor.Bits == 24)
+                else if ((destImage.Descriptor.Encoding == RawImage.Encoding.RGB || destImage.Descriptor.Encoding == RawImage.Encoding.BGR) && destImage.Descriptor.Bits == 24
+                    || destImage.Descriptor.Encoding == RawImage.Encoding.RGB && destImage.Descriptor.Bits == 48
+                    || destImage.Descriptor.Encoding == RawImage.Encoding.RGBA && destImage.Descriptor.Bits == 64)
                 {
                     rgba = destImage.GetWriteAccess<System.Drawing.Color>();
                     dest = rgba.Ptr(destImage.Descriptor.Offset);
@@ -412,7 +414,7 @@ namespace PyramidRenderer.Utils
         public static RawImage CopySubImage(RawImage srcImage, System.Drawing.Rectangle srcRect, System.Drawing.Size destSize)
         {
             RawImage img = new RawImage(destSize.Width, destSize.Height, srcImage.Descriptor.Encoding, srcImage.Descriptor.Bits, RawImage.Access.ReadWrite);
-            CopySubImage(srcImage, srcRect, img);
+            CopySubImage(srcImage, new System.Drawing.Rectangle(srcRect.X, srcRect.Y, Math.Min(srcRect.Width, destSize.Width), Math.Min(srcRect.Height, destSize.Height)), img);
             return img;
         }
 
@@ -433,12 +435,12 @@ namespace PyramidRenderer.Utils
             try
             {
                 IntPtr dest;
-                if (destImage.Descriptor.Encoding == RawImage.Encoding.BGRA && destImage.Descriptor.Bits == 32)
+                if ((destImage.Descriptor.Encoding == RawImage.Encoding.BGRA || destImage.Descriptor.Encoding == RawImage.Encoding.RGBA) && destImage.Descriptor.Bits == 32)
                 {
                     cdest = destImage.GetWriteAccess<System.Drawing.Color>();
                     dest = cdest.Ptr(destImage.Descriptor.Offset);
                 }
-                else if (destImage.Descriptor.Encoding == RawImage.Encoding.RGB && destImage.Descriptor.Bits == 24)
+                else if ((destImage.Descriptor.Encoding == RawImage.Encoding.RGB || destImage.Descriptor.Encoding == RawImage.Encoding.BGR) && destImage.Descriptor.Bits == 24)
                 {
                     cdest = destImage.GetWriteAccess<System.Drawing.Color>();
                     dest = cdest.Ptr(destImage.Descriptor.Offset);
@@ -459,12 +461,12 @@ namespace PyramidRenderer.Utils
                 }
 
                 IntPtr src;
-                if (srcImage.Descriptor.Encoding == RawImage.Encoding.BGRA && srcImage.Descriptor.Bits == 32)
+                if ((srcImage.Descriptor.Encoding == RawImage.Encoding.BGRA || srcImage.Descriptor.Encoding == RawImage.Encoding.RGBA) && srcImage.Descriptor.Bits == 32)
                 {
                     csrc = srcImage.GetReadAccess<System.Drawing.Color>();
                     src = csrc.Ptr(srcImage.Descriptor.Offset + subRect.X * srcImage.Descriptor.StrideX + subRect.Y * srcImage.Descriptor.StrideY);
                 }
-                else if (srcImage.Descriptor.Encoding == RawImage.Encoding.RGB && srcImage.Descriptor.Bits == 24)
+                else if ((srcImage.Descriptor.Encoding == RawImage.Encoding.RGB || srcImage.Descriptor.Encoding == RawImage.Encoding.BGR) && srcImage.Descriptor.Bits == 24)
                 {
                     csrc = srcImage.GetReadAccess<System.Drawing.Color>();
                     src = csrc.Ptr(srcImage.Descriptor.Offset + subRect.X * srcImage.Descriptor.StrideX + subRect.Y * srcImage.Descriptor.StrideY);
@@ -538,12 +540,12 @@ namespace PyramidRenderer.Utils
             try
             {
                 IntPtr src;
-                if (srcImage.Descriptor.Encoding == RawImage.Encoding.BGRA && srcImage.Descriptor.Bits == 32)
+                if ((srcImage.Descriptor.Encoding == RawImage.Encoding.BGRA || srcImage.Descriptor.Encoding == RawImage.Encoding.RGBA) && srcImage.Descriptor.Bits == 32)
                 {
                     csrc = srcImage.GetReadAccess<System.Drawing.Color>();
                     src = csrc.Ptr(srcImage.Descriptor.Offset + subRect.X * srcImage.Descriptor.StrideX + subRect.Y * srcImage.Descriptor.StrideY);
                 }
-                else if (srcImage.Descriptor.Encoding == RawImage.Encoding.RGB && srcImage.Descriptor.Bits == 24)
+                else if ((srcImage.Descriptor.Encoding == RawImage.Encoding.RGB || srcImage.Descriptor.Encoding == RawImage.Encoding.BGR) && srcImage.Descriptor.Bits == 24)
                 {
                     csrc = srcImage.GetReadAccess<System.Drawing.Color>();
                     src = csrc.Ptr(srcImage.Descriptor.Offset + subRect.X * srcImage.Descriptor.StrideX + subRect.Y * srcImage.Descriptor.StrideY);
@@ -1229,11 +1231,12 @@ namespace PyramidRenderer.Utils
         }
         public static BitmapSource ConvertToTransparentGrayscale(BitmapSource bitmapSource)
         {
+            bitmapSource = new FormatConvertedBitmap(bitmapSource, PixelFormats.Gray8, null, 0);
             WriteableBitmap grayscaleBitmap = new WriteableBitmap(
                 bitmapSource.PixelWidth,
                 bitmapSource.PixelHeight,
                 bitmapSource.DpiX, bitmapSource.DpiY,
-                PixelFormats.Gray8, null);
+                PixelFormats.Indexed8, ConvertPalette(CreateTransparentGrayscalePalette()));
 
             int stride = bitmapSource.PixelWidth * (bitmapSource.Format.BitsPerPixel / 8);
             byte[] pixels = new byte[stride * bitmapSource.PixelHeight];
@@ -1268,6 +1271,7 @@ namespace PyramidRenderer.Utils
 
         public static BitmapSource ConvertToGrayscale(BitmapSource bitmapSource)
         {
+            bitmapSource = new FormatConvertedBitmap(bitmapSource, PixelFormats.Gray8, null, 0);
             WriteableBitmap grayscaleBitmap = new WriteableBitmap(
                 bitmapSource.PixelWidth,
                 bitmapSource.PixelHeight,

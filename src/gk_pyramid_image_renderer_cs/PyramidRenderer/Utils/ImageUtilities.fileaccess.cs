@@ -62,7 +62,7 @@ namespace PyramidRenderer.Utils
                 ImageLockMode.ReadWrite, bitmap.PixelFormat);
             bitmapSource.CopyPixels(Int32Rect.Empty, bitmapData.Scan0, bitmapData.Stride * bitmap.Height, bitmapData.Stride);
             bitmap.UnlockBits(bitmapData);
-            ColorPalette palette = ConvertPalette(bitmapSource.Palette);
+            ColorPalette palette = ConvertPalette(bitmapSource.Palette) ?? (bitmapSource.Format == PixelFormats.Gray8 ? CreateGrayscalePalette() : null);
             if (palette != null)
                 bitmap.Palette = palette;
             return bitmap;
@@ -179,7 +179,7 @@ namespace PyramidRenderer.Utils
         {
             using (ImageFileHelper sourceFile = new ImageFileHelper(imageFilePath))
             {
-                if (!Decimal.DoubleEqualsWithPrecision(sourceFile.PixelWidth, bitmap.Width, FloatingPointComparaisonTolerance) || !Decimal.DoubleEqualsWithPrecision(sourceFile.PixelHeight, bitmap.Height, FloatingPointComparaisonTolerance) || sourceFile.PixelFormat != bitmap.Format)
+                if (!Decimal.DoubleEqualsWithPrecision(sourceFile.PixelWidth, bitmap.PixelWidth, FloatingPointComparaisonTolerance) || !Decimal.DoubleEqualsWithPrecision(sourceFile.PixelHeight, bitmap.PixelHeight, FloatingPointComparaisonTolerance) || sourceFile.PixelFormat != bitmap.Format)
                     return false;
 
                 foreach (ImageFileHelper.ImagePart part in sourceFile.GetImageParts())
