@@ -259,7 +259,5 @@ namespace PyramidRenderer.Shaders
         private byte[] targetPixels;
         private double dpiX; // original bitmap dpiX
         private double dpiY; // original bitmap dpiY
-        private const double WPF_DPI_X = 96d;
-        private const double WPF_DPI_Y = 96d;
     }
 }
