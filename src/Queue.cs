@@ -27,11 +27,11 @@ namespace PyramidRenderer
         {
             for (int i = 0; i < queue.Count; i++)
             {
-                TItem rendererItem = queue[i];
-                if (key.Equals(rendererItem.Key))
+                TItem item = queue[i];
+                if (key.Equals(item.Key))
                 {
                     queue.RemoveAt(i);
-                    return rendererItem;
+                    return item;
                 }
             }
             return default(TItem);
@@ -62,10 +62,10 @@ namespace PyramidRenderer
         {
             for (int i = 0; i < queue.Count; i++)
             {
-                TItem rendererItem = queue[i];
-                if (key.Equals(rendererItem.Key))
+                TItem item = queue[i];
+                if (key.Equals(item.Key))
                 {
-                    return rendererItem;
+                    return item;
                 }
             }
             return default(TItem);

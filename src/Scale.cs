@@ -17,8 +17,8 @@ namespace PyramidRenderer
         {
             return new Point
             (
-                (int)Math.Round((double)(pt.X - source.X) * (double)dest.Width / source.Width + dest.X),
-                (int)Math.Round((double)(pt.Y - source.Y) * (double)dest.Height / source.Height + dest.Y)
+                (int)Math.Round((double)(pt.X - source.X) * dest.Width / source.Width + dest.X),
+                (int)Math.Round((double)(pt.Y - source.Y) * dest.Height / source.Height + dest.Y)
             );
         }
         public Rectangle SourceToDestination(Rectangle rect)

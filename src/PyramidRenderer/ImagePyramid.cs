@@ -282,26 +282,26 @@ namespace PyramidRenderer
                     toRight = (int)Math.Ceiling((double)left / currentSize.Width);
                 }
 
-                int toBottom = 0;
+                int rightExtension = 0;
                 if (right > 0)
                 {
-                    toBottom = (int)Math.Ceiling((double)right / currentSize.Width);
+                    rightExtension = (int)Math.Ceiling((double)right / currentSize.Width);
                 }
 
-                int toBottom2 = 0;
+                int toBottom = 0;
                 if (top > 0)
                 {
-                    toBottom2 = (int)Math.Ceiling((double)top / currentSize.Height);
+                    toBottom = (int)Math.Ceiling((double)top / currentSize.Height);
                 }
 
-                int toRight2 = 0;
+                int bottomExtension = 0;
                 if (bottom > 0)
                 {
-                    toRight2 = (int)Math.Ceiling((double)bottom / currentSize.Height);
+                    bottomExtension = (int)Math.Ceiling((double)bottom / currentSize.Height);
                 }
 
-                int numChildrenHorizontal = toRight + toBottom + 1;
-                int numChildrenVertical = toBottom2 + toRight2 + 1;
+                int numChildrenHorizontal = toRight + rightExtension + 1;
+                int numChildrenVertical = toBottom + bottomExtension + 1;
 
                 int numLevels = (int)Math.Ceiling(Math.Log((double)Math.Max(numChildrenHorizontal, numChildrenVertical), Step));
 
@@ -315,7 +315,7 @@ namespace PyramidRenderer
                         if ((diff & 0x1) != 0)
                         {
                             int remainderLeft = toRight * currentSize.Width - left;
-                            int remainderRight = toBottom * currentSize.Width - right;
+                            int remainderRight = rightExtension * currentSize.Width - right;
                             if (remainderLeft < remainderRight)
                             {
                                 toRight = toRight + (diff + 1) / 2;
@@ -335,35 +335,35 @@ namespace PyramidRenderer
                         int diff = numRoots - numChildrenVertical;
                         if ((diff & 0x1) != 0)
                         {
-                            int remainderTop = toBottom2 * currentSize.Height - top;
-                            int remainderBottom = toRight2 * currentSize.Height - bottom;
+                            int remainderTop = toBottom * currentSize.Height - top;
+                            int remainderBottom = bottomExtension * currentSize.Height - bottom;
 
                             if (remainderTop < remainderBottom)
                             {
-                                toBottom2 = toBottom2 + (diff + 1) / 2;
+                                toBottom = toBottom + (diff + 1) / 2;
                             }
                             else
                             {
-                                toBottom2 = toBottom2 + diff / 2;
+                                toBottom = toBottom + diff / 2;
                             }
                         }
                         else
                         {
-                            toBottom2 = toBottom2 + diff / 2;
+                            toBottom = toBottom + diff / 2;
                         }
                     }
 
                     newImagePos.X += toRight * currentSize.Width;
-                    newImagePos.Y += toBottom2 * currentSize.Height;
+                    newImagePos.Y += toBottom * currentSize.Height;
 
-                    if (!MoveTileImagesDown(numLevels, toRight, toBottom2, Step))
+                    if (!MoveTileImagesDown(numLevels, toRight, toBottom, Step))
                     {
                         Log.Write("Cannot inflate pyramid", LogSeverity.Error);
                         return false;
                     }
 
-                    Point p2 = new Point(toRight * currentSize.Width, toBottom2 * currentSize.Height);
-                    newTopLevelTile.RenewImage(new Rectangle(p2, currentSize), numLevels - 1);
+                    Point oldTopLeft = new Point(toRight * currentSize.Width, toBottom * currentSize.Height);
+                    newTopLevelTile.RenewImage(new Rectangle(oldTopLeft, currentSize), numLevels - 1);
 
                     topLevelTile = newTopLevelTile;
 
@@ -1044,9 +1044,9 @@ namespace PyramidRenderer
         {
             using (Stream stream = GetType().Assembly.GetManifestResourceStream(resourceName))
             {
-                using (Stream output2 = File.Create(fileName))
+                using (Stream output = File.Create(fileName))
                 {
-                    CopyStream(stream, output2);
+                    CopyStream(stream, output);
                 }
             }
         }

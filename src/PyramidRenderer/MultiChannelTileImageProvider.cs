@@ -168,8 +168,8 @@ namespace PyramidRenderer
 							if ( request != null )
 							{
 								imageLoadRequestQueue.Remove( request );
-								ImageRenderer request2 = request.CloneRequestWhenMovedToNewLocation( newLevel, newColumn, newRow );
-								imageLoadRequestQueue.Add( request2 );
+								ImageRenderer movedRequest = request.CloneRequestWhenMovedToNewLocation( newLevel, newColumn, newRow );
+								imageLoadRequestQueue.Add( movedRequest );
 							}
 
 							if ( this.keepTopmost && topmostTileCache != null )
@@ -278,10 +278,9 @@ namespace PyramidRenderer
 			protected override IEnumerable<Tuple<String, int>> GetFilesRequiredInternal()
 			{
 				MultiChannelPreprocessParameters preprocessParameters = PreProcessParametersCopied;
-				var result = Enumerable.Range( 0, preprocessParameters.Channels.Count )
+				return Enumerable.Range( 0, preprocessParameters.Channels.Count )
 					.Select( channel => new Tuple<string, int>( Owner.GenerateFilename( channel, Level, Column, Row, ZPlane, TimeFrame ), 0 ) )
 					.ToList();
-				return result;
 			}
 
 			public override void RenderCompoundImage( IEnumerable<Tuple<Bitmap, int>> inputImages, Bitmap output )

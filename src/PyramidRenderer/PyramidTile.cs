@@ -380,9 +380,8 @@ namespace PyramidRenderer
                     scaledRect.Width = (int)((cropRect.X + cropRect.Width) * widthScaleFactor) - scaledRect.X;
                     scaledRect.Height = (int)((cropRect.Y + cropRect.Height) * heightScaleFactor) - scaledRect.Y;
 
-                    using (var myRef = imageProvider.GetImageCopy(level, column, row))
+                    using (var myBmp = imageProvider.GetImageCopy(level, column, row))
                     {
-                        var myBmp = myRef;
                         lock (myBmp)
                         {
                                 CroppedBitmap cropBmp = new CroppedBitmap(Utilities.GetBitmapSource(myBmp), new Int32Rect(boundsRect.X, boundsRect.Y, boundsRect.Width, boundsRect.Height));
@@ -533,18 +532,18 @@ namespace PyramidRenderer
             bool painted = false;
             bool needsRegion = false;
             ImageCacheState imageExistence = imageProvider.CheckImage(level, column, row, true);
-            Rectangle interPret = imageRegion;
-            interPret.Intersect(srcRect);
-            bool containsRegion = !RegionIsEmpty(interPret);
+            Rectangle intersection = imageRegion;
+            intersection.Intersect(srcRect);
+            bool containsRegion = !RegionIsEmpty(intersection);
             if (containsRegion && imageExistence != ImageCacheState.DoesNotExist)
             {
                 //process hi-res images
                 Matrix screenToImage = new Matrix(srcRect, destPoints);
                 PointF[] screenPoints = new PointF[]{
-                    new PointF(interPret.X, interPret.Y),
-                    new PointF(interPret.Right, interPret.Y),
-                    new PointF(interPret.Right, interPret.Bottom),
-                    new PointF(interPret.X, interPret.Bottom)};
+                    new PointF(intersection.X, intersection.Y),
+                    new PointF(intersection.Right, intersection.Y),
+                    new PointF(intersection.Right, intersection.Bottom),
+                    new PointF(intersection.X, intersection.Bottom)};
                 screenToImage.TransformPoints(screenPoints);
 
                 PointF[] clipArea = new PointF[] {
@@ -574,21 +573,21 @@ namespace PyramidRenderer
                             if (!testPaint)
                             {
                                 //success, but coordintes should be normalized for low res level
-                                int tmp = (int)Math.Pow(2, Math.Abs(optimalLevel));
-                                srcRect.X /= tmp;
-                                srcRect.Y /= tmp;
-                                srcRect.Height /= tmp;
-                                srcRect.Width /= tmp;
-                                interPret.X /= tmp;
-                                interPret.Y /= tmp;
-                                interPret.Height /= tmp;
-                                interPret.Width /= tmp;
+                                int levelScale = (int)Math.Pow(2, Math.Abs(optimalLevel));
+                                srcRect.X /= levelScale;
+                                srcRect.Y /= levelScale;
+                                srcRect.Height /= levelScale;
+                                srcRect.Width /= levelScale;
+                                intersection.X /= levelScale;
+                                intersection.Y /= levelScale;
+                                intersection.Height /= levelScale;
+                                intersection.Width /= levelScale;
                                 using (Reference<Bitmap> myRef =
                                     imageProvider.GetImage(optimalLevel, column, row, true))
                                 {
                                     var myBmp = myRef.Resource; lock (myBmp)
                                     {
-                                        PaintRegion(srcRect, interPret, destPoints, gfx, imageAttributes, myRef.Resource);
+                                        PaintRegion(srcRect, intersection, destPoints, gfx, imageAttributes, myRef.Resource);
                                     }
                                 }
                             }
@@ -635,7 +634,7 @@ namespace PyramidRenderer
                                             else
                                             {
                                                 //just paint
-                                                PaintRegion(srcRect, interPret, destPoints, gfx, imageAttributes, myRef.Resource);
+                                                PaintRegion(srcRect, intersection, destPoints, gfx, imageAttributes, myRef.Resource);
                                             }
                                         }
                                     }
@@ -645,7 +644,7 @@ namespace PyramidRenderer
                             else if (optimalLevel == level && imageExistence == ImageCacheState.NotCached)
                             {
                                 Rectangle tmp = imageRegion;
-                                tmp.Intersect(interPret);
+                                tmp.Intersect(intersection);
                                 if (!RegionIsEmpty(tmp))
                                 {
                                     regionsNotPainted.Add(tmp);
@@ -666,7 +665,7 @@ namespace PyramidRenderer
                         {
                             var myBmp = myRef.Resource; lock (myBmp)
                             {
-                                PaintRegion(srcRect, interPret, destPoints, gfx, imageAttributes, myRef.Resource);
+                                PaintRegion(srcRect, intersection, destPoints, gfx, imageAttributes, myRef.Resource);
                             }
                         }
                     }
@@ -681,7 +680,7 @@ namespace PyramidRenderer
                 if (containsRegion && !testPaint)
                 {
                     Rectangle tmp = imageRegion;
-                    tmp.Intersect(interPret);
+                    tmp.Intersect(intersection);
                     if (!RegionIsEmpty(tmp))
                     {
                         regionsNotPainted.Add(tmp);
@@ -716,26 +715,26 @@ namespace PyramidRenderer
             {
                 drawMatrix.TransformPoints(screenPoints);
             }
-            RectangleF interPretScreen = new RectangleF(screenPoints[0].X, screenPoints[0].Y, screenPoints[1].X - screenPoints[0].X,
+            RectangleF tileSourceRect = new RectangleF(screenPoints[0].X, screenPoints[0].Y, screenPoints[1].X - screenPoints[0].X,
                 screenPoints[1].Y - screenPoints[0].Y);
 
-            PointF[] niceScreenPoints = new PointF[] { destPoints[0], destPoints[1], destPoints[2] };
+            PointF[] screenDestPoints = new PointF[] { destPoints[0], destPoints[1], destPoints[2] };
 
-            Matrix interPretMatrix = new Matrix(srcRect, niceScreenPoints);
+            Matrix imageToScreen = new Matrix(srcRect, screenDestPoints);
 
-            niceScreenPoints = new PointF[] { 
+            screenDestPoints = new PointF[] { 
                     new PointF(intersection.X, intersection.Y),
                     new PointF(intersection.Right, intersection.Y),
                     new PointF(intersection.X, intersection.Bottom)};
-            interPretMatrix.TransformPoints(niceScreenPoints);
+            imageToScreen.TransformPoints(screenDestPoints);
 
             if (imageAttributes != null)
             {
-                gfx.DrawImage(image, niceScreenPoints, interPretScreen, GraphicsUnit.Pixel, imageAttributes);
+                gfx.DrawImage(image, screenDestPoints, tileSourceRect, GraphicsUnit.Pixel, imageAttributes);
             }
             else
             {
-                gfx.DrawImage(image, niceScreenPoints, interPretScreen, GraphicsUnit.Pixel);
+                gfx.DrawImage(image, screenDestPoints, tileSourceRect, GraphicsUnit.Pixel);
             }
         }
 

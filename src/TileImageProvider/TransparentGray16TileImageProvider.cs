@@ -67,15 +67,15 @@ namespace PyramidRenderer
 			var arrayStride = stride / 2;
 
 			var pixels = new ushort[arrayStride * sourceImage.PixelHeight];
-			sourceImage.CopyPixels(pixels, (int)stride, 0);
+			sourceImage.CopyPixels(pixels, stride, 0);
 			for (var i = 0; i < arrayStride * sourceImage.PixelHeight; i++)
 			{
-				pixels[i] = (ushort) Math.Min(1 + pixels[i], 65535);
+				pixels[i] = (ushort) Math.Min(1 + pixels[i], ushort.MaxValue);
 				
 			}
 
 			var wb = new WriteableBitmap(sourceImage.PixelWidth, sourceImage.PixelHeight, sourceImage.DpiX, sourceImage.DpiY, PixelFormats.Gray16, null);
-			wb.WritePixels(new Int32Rect(0, 0, sourceImage.PixelWidth, sourceImage.PixelHeight), pixels, (int)stride, 0);
+			wb.WritePixels(new Int32Rect(0, 0, sourceImage.PixelWidth, sourceImage.PixelHeight), pixels, stride, 0);
 			return wb;
 		}
 

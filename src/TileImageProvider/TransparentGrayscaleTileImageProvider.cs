@@ -138,7 +138,7 @@ namespace PyramidRenderer
 			var stride = bitmapSource.PixelWidth * (bitmapSource.Format.BitsPerPixel / 8);
 
 			var pixels = new byte[stride * bitmapSource.PixelHeight];
-			bitmapSource.CopyPixels(pixels, (int)stride, 0);
+			bitmapSource.CopyPixels(pixels, stride, 0);
 			for (var i = 0; i < stride * bitmapSource.PixelHeight; i++)
 			{
 				if (pixels[i] == 0)
@@ -148,7 +148,7 @@ namespace PyramidRenderer
 			}
 
 			var wb = new WriteableBitmap(bitmapSource.PixelWidth, bitmapSource.PixelHeight, bitmapSource.DpiX, bitmapSource.DpiY, PixelFormats.Gray8, null);
-			wb.WritePixels(new Int32Rect(0, 0, bitmapSource.PixelWidth, bitmapSource.PixelHeight), pixels, (int)stride, 0);
+			wb.WritePixels(new Int32Rect(0, 0, bitmapSource.PixelWidth, bitmapSource.PixelHeight), pixels, stride, 0);
 			return wb;
 		}
 
@@ -163,7 +163,7 @@ namespace PyramidRenderer
 			var stride = srcImage.PixelWidth * (srcImage.Format.BitsPerPixel / 8);
 
 			var pixels = new byte[stride * srcImage.PixelHeight];
-			srcImage.CopyPixels(pixels, (int)stride, 0);
+			srcImage.CopyPixels(pixels, stride, 0);
 			for (var i = 0; i < stride * srcImage.PixelHeight; i++)
 			{
 				if (pixels[i] == 0)
@@ -173,7 +173,7 @@ namespace PyramidRenderer
 			}
 
 			var wb = new WriteableBitmap(bitmapSource.PixelWidth, bitmapSource.PixelHeight, bitmapSource.DpiX, bitmapSource.DpiY, PixelFormats.Gray8, null);
-			wb.WritePixels(new Int32Rect(0, 0, bitmapSource.PixelWidth, bitmapSource.PixelHeight), pixels, (int)stride, 0);
+			wb.WritePixels(new Int32Rect(0, 0, bitmapSource.PixelWidth, bitmapSource.PixelHeight), pixels, stride, 0);
 			return wb;
 		}
 

@@ -23,7 +23,7 @@ namespace PyramidRenderer.Various
         double computedPixelMax = 1;
         double opacity = 1.0;
         double cameraPixelMax = 1;
-        double cameraScale = 65535;  //scale of pixel for computation
+        double cameraScale = ushort.MaxValue;  //scale of pixel for computation
         double gamma = 1;
         bool zeroIsTransparent;
         bool saturationWarningEnabled;
@@ -355,7 +355,7 @@ namespace PyramidRenderer.Various
             cameraPixelMax = node != null ? double.Parse(node.InnerText) : 1;
 
             node = xmlElement.SelectSingleNode("CameraScale") as XmlElement;
-            cameraScale = node != null ? double.Parse(node.InnerText) : 65535;
+            cameraScale = node != null ? double.Parse(node.InnerText) : ushort.MaxValue;
 
             node = xmlElement.SelectSingleNode("ComputedPixelMin") as XmlElement;
             computedPixelMin = node != null ? double.Parse(node.InnerText) : 0;

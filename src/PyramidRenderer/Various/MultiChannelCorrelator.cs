@@ -138,11 +138,7 @@ namespace PyramidRenderer.Various
 
         private void ValidateParameters(ChannelImageRecord[] channelRecords, MultiChannelPreprocessParameters multiParams, Bitmap result)
         {
-            if (!channelRecords.All(image =>
-            {
-                bool isCorrect = image.Bitmap.Size == imageSize;
-                return isCorrect;
-            } ))
+            if (!channelRecords.All(image => image.Bitmap.Size == imageSize))
             {
                 foreach (var image in channelRecords)
                 {
@@ -208,7 +204,7 @@ namespace PyramidRenderer.Various
                                 }
                                 catch (Exception)
                                 {
-                                    Log.Write($"Exception while putting channels together", LogSeverity.Error);
+                                    Log.Write("Exception while putting channels together", LogSeverity.Error);
                                 }
                                 finally
                                 {

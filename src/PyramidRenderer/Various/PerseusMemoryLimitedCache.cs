@@ -534,12 +534,12 @@ namespace PyramidRenderer.Various {
       long runningSize = CurrentCacheSize;
       while (runningSize > targetSize) {
 
-        string entry = GetOldestEntry();
-        if (entry != null) {
-          CacheEntry oldestEntry = cache[entry];
+        string oldestKey = GetOldestEntry();
+        if (oldestKey != null) {
+          CacheEntry oldestEntry = cache[oldestKey];
           runningSize -= oldestEntry.MemorySize;
-          cache.Remove(entry);
-					OnRemoved(entry);
+          cache.Remove(oldestKey);
+					OnRemoved(oldestKey);
 					oldestEntry.Dispose();
         }
         else {

@@ -76,7 +76,7 @@ namespace PyramidRenderer
 			throw new ArgumentException("Unsupported pixel format: " + pixelFormat.ToString(), "drawingPixelFormat");
 		}
 
-		public static System.Windows.Media.PixelFormat UndefinedPixelFormat => PixelFormats.Bgr101010; // I don't know other why to place way to say "this format is not supported"
+		public static System.Windows.Media.PixelFormat UndefinedPixelFormat => PixelFormats.Bgr101010; // I don't know another way to say "this format is not supported"
 
 		public static System.Drawing.Color ConvertColor(System.Windows.Media.Color color)
 		{
@@ -198,8 +198,7 @@ namespace PyramidRenderer
 			var aPathGeo = GetPathGeometry(polygonA);
 			var bPathGeo = GetPathGeometry(polygonB);
 
-			var result = bPathGeo.FillContains(aPathGeo);
-			return result;
+			return bPathGeo.FillContains(aPathGeo);
 		}
 	}
 }
