@@ -20,13 +20,13 @@ namespace PyramidRenderer.Shaders
                     switch (Source.Format.BitsPerPixel)
                     {
                         case 8:
-                            maxPixelValue = 255;
+                            maxPixelValue = byte.MaxValue;
                             this.sourceStride = (this.width * this.Source.Format.BitsPerPixel + 7) / 8;
                             this.sourceBytePixels = new byte[this.height * this.sourceStride];
                             Source.CopyPixels(sourceBytePixels, this.sourceStride, 0);
                             break;
                         case 16:
-                            maxPixelValue = 65535;
+                            maxPixelValue = ushort.MaxValue;
                             this.bit16 = true;
                             this.sourceStride = (this.width * this.Source.Format.BitsPerPixel + 7) / 8;
                             this.sourceUshortPixels = new ushort[this.height * this.sourceStride];

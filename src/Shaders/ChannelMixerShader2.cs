@@ -65,7 +65,7 @@ namespace PyramidRenderer.Shaders
                 throw new Exception("Shader must have at least one source assigned.");
             }
 
-            IList<ChannelMixerSource> srcs = SortSources(sources);
+            IList<ChannelMixerSource> sortedSources = SortSources(sources);
 
             int len = this.outputPixels.Length;
 
@@ -74,9 +74,9 @@ namespace PyramidRenderer.Shaders
                 this.outputPixels[i] = 0;
             }
 
-            bool firstLayerWasAdditive = false;
+            bool previousLayerWasAdditive = false;
             bool layerIsAdditive = false;
-            bool isFirstIteration = false;
+            bool followsAdditiveLayer = false;
 
             double fgAlpha = 1;
             double fgR = 0, fgG = 0, fgB = 0;
@@ -87,14 +87,14 @@ namespace PyramidRenderer.Shaders
             double additiveSourceLayerOpacity = 0;
             double finalAlpha = 0;
 
-            for (int idx = 0; idx < srcs.Count; idx++)
+            for (int idx = 0; idx < sortedSources.Count; idx++)
             {
-                ChannelMixerSource src = srcs[idx];
+                ChannelMixerSource src = sortedSources[idx];
 
                 this.sourcePixels = src.SourcePixels;
                 layerIsAdditive = src.Additive;
                 additiveSourceLayerOpacity = src.Opacity;
-                isFirstIteration = firstLayerWasAdditive && !layerIsAdditive && additiveOpacity >= 0;
+                followsAdditiveLayer = previousLayerWasAdditive && !layerIsAdditive && additiveOpacity >= 0;
 
                 fixed (byte* sp = &sourcePixels[0], tp = &this.outputPixels[0])
                 {
@@ -115,7 +115,7 @@ namespace PyramidRenderer.Shaders
                         fgB = (*ps).Blue / 255d;
                         fgG = (*ps).Green / 255d;
 
-                        if (isFirstIteration)
+                        if (followsAdditiveLayer)
                         {
                             //
                             // The first non-additive layer following an additive layer uses additiveOpacity as its background alpha.
@@ -180,7 +180,7 @@ namespace PyramidRenderer.Shaders
                     }
                 }
 
-                firstLayerWasAdditive = src.Additive;
+                previousLayerWasAdditive = src.Additive;
             }
         }
 

@@ -9,20 +9,20 @@ namespace System.Windows.Media.Imaging
         {
             int pixelSizeBytes = bmp.Format.BitsPerPixel / 8;
 
-            WriteableBitmap bmp2 = new WriteableBitmap(bmp.PixelWidth / 2, bmp.PixelHeight / 2, bmp.DpiX, bmp.DpiY, bmp.Format, null);
+            WriteableBitmap shrunkBitmap = new WriteableBitmap(bmp.PixelWidth / 2, bmp.PixelHeight / 2, bmp.DpiX, bmp.DpiY, bmp.Format, null);
 
-            bmp2.Lock();
+            shrunkBitmap.Lock();
             try
             { 
-                BilinearShrinkHalfSize((byte*)(void*)bmp.BackBuffer, (byte*)(void*)bmp2.BackBuffer, bmp.PixelWidth, bmp.PixelHeight, pixelSizeBytes, bmp.BackBufferStride, zeroIsTransparent);
-                bmp2.AddDirtyRect(new Int32Rect(0, 0, bmp2.PixelWidth, bmp2.PixelHeight));
+                BilinearShrinkHalfSize((byte*)(void*)bmp.BackBuffer, (byte*)(void*)shrunkBitmap.BackBuffer, bmp.PixelWidth, bmp.PixelHeight, pixelSizeBytes, bmp.BackBufferStride, zeroIsTransparent);
+                shrunkBitmap.AddDirtyRect(new Int32Rect(0, 0, shrunkBitmap.PixelWidth, shrunkBitmap.PixelHeight));
             }
             finally
             {
-                bmp2.Unlock();
+                shrunkBitmap.Unlock();
             }
 
-            return bmp2;
+            return shrunkBitmap;
         }
         private static unsafe void BilinearShrinkHalfSize(byte* srcPixels, byte* dstPixels, int widthSource, int heightSource, int pixelSizeBytes, int srcStride, bool zeroIsTransparent = false)
         {
@@ -70,7 +70,7 @@ namespace System.Windows.Media.Imaging
 
             int pixelIndex = 0, destIndex = 0;
 
-            int widthRatio = srcStride >> 1;
+            int srcPixelStride = srcStride >> 1;
 
             for (int y = 0; y < heightDest; y++)
             {
@@ -92,16 +92,16 @@ namespace System.Windows.Media.Imaging
                         y2 = y1; // same row
                     }
 
-                    pixelIndex = (int)y1 * widthRatio + x1;
+                    pixelIndex = y1 * srcPixelStride + x1;
                     a = srcPixels[pixelIndex];
 
-                    pixelIndex = (int)y1 * widthRatio + x2;
+                    pixelIndex = y1 * srcPixelStride + x2;
                     b = srcPixels[pixelIndex];
 
-                    pixelIndex = (int)y2 * widthRatio + x1;
+                    pixelIndex = y2 * srcPixelStride + x1;
                     c = srcPixels[pixelIndex];
 
-                    pixelIndex = (int)y2 * widthRatio + x2;
+                    pixelIndex = y2 * srcPixelStride + x2;
                     d = srcPixels[pixelIndex];
 
                     if (zeroIsTransparent)
@@ -173,16 +173,16 @@ namespace System.Windows.Media.Imaging
                         y2 = y1; // same row
                     }
 
-                    pixelIndex = (int)y1 * srcStride + x1;
+                    pixelIndex = y1 * srcStride + x1;
                     a = srcPixels[pixelIndex++];
 
-                    pixelIndex = (int)y1 * srcStride + x2;
+                    pixelIndex = y1 * srcStride + x2;
                     b = srcPixels[pixelIndex++];
 
-                    pixelIndex = (int)y2 * srcStride + x1;
+                    pixelIndex = y2 * srcStride + x1;
                     c = srcPixels[pixelIndex++];
 
-                    pixelIndex = (int)y2 * srcStride + x2;
+                    pixelIndex = y2 * srcStride + x2;
                     d = srcPixels[pixelIndex++];
 
                     if (zeroIsTransparent)
@@ -260,7 +260,7 @@ namespace System.Windows.Media.Imaging
                         y2 = y1; // same row
                     }
 
-                    pixelIndex = (int)y1 * srcStride + x1 * pixelSizeBytes;
+                    pixelIndex = y1 * srcStride + x1 * pixelSizeBytes;
                     a_0 = srcPixels[pixelIndex++];
                     a_1 = srcPixels[pixelIndex++];
                     a_2 = srcPixels[pixelIndex++];
@@ -269,7 +269,7 @@ namespace System.Windows.Media.Imaging
                         a_3 = srcPixels[pixelIndex++];
                     }
 
-                    pixelIndex = (int)y1 * srcStride + x2 * pixelSizeBytes;
+                    pixelIndex = y1 * srcStride + x2 * pixelSizeBytes;
                     b_0 = srcPixels[pixelIndex++];
                     b_1 = srcPixels[pixelIndex++];
                     b_2 = srcPixels[pixelIndex++];
@@ -278,7 +278,7 @@ namespace System.Windows.Media.Imaging
                         b_3 = srcPixels[pixelIndex++];
                     }
 
-                    pixelIndex = (int)y2 * srcStride + x1 * pixelSizeBytes;
+                    pixelIndex = y2 * srcStride + x1 * pixelSizeBytes;
                     c_0 = srcPixels[pixelIndex++];
                     c_1 = srcPixels[pixelIndex++];
                     c_2 = srcPixels[pixelIndex++];
@@ -287,7 +287,7 @@ namespace System.Windows.Media.Imaging
                         c_3 = srcPixels[pixelIndex++];
                     }
 
-                    pixelIndex = (int)y2 * srcStride + x2 * pixelSizeBytes;
+                    pixelIndex = y2 * srcStride + x2 * pixelSizeBytes;
                     d_0 = srcPixels[pixelIndex++];
                     d_1 = srcPixels[pixelIndex++];
                     d_2 = srcPixels[pixelIndex++];

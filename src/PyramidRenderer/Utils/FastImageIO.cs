@@ -47,15 +47,15 @@ namespace PyramidRenderer.Utils {
 				// prepare target bitmap
 				Drawing.Bitmap target = CreateTargetBitmap(width, height, frame.Format);
 
-				Imaging.BitmapData t = target.LockBits(new Drawing.Rectangle(0, 0, target.Width, target.Height), Imaging.ImageLockMode.ReadWrite, target.PixelFormat);
-				int stride = t.Stride;
+				Imaging.BitmapData targetData = target.LockBits(new Drawing.Rectangle(0, 0, target.Width, target.Height), Imaging.ImageLockMode.ReadWrite, target.PixelFormat);
+				int stride = targetData.Stride;
 				if (rectCut.IsEmpty) {
-					frame.CopyPixels(Int32Rect.Empty, t.Scan0, stride * height, stride);
+					frame.CopyPixels(Int32Rect.Empty, targetData.Scan0, stride * height, stride);
 				}
 				else {
-					frame.CopyPixels(new Int32Rect(rectCut.X, rectCut.Y, width, height), t.Scan0, stride * height, stride);
+					frame.CopyPixels(new Int32Rect(rectCut.X, rectCut.Y, width, height), targetData.Scan0, stride * height, stride);
 				}
-				target.UnlockBits(t);
+				target.UnlockBits(targetData);
 
 				return target;
 
@@ -85,18 +85,18 @@ namespace PyramidRenderer.Utils {
 
 			lock (srcBitmap) {
 
-				Drawing.Bitmap sim = new Drawing.Bitmap(srcBitmap.Width, srcBitmap.Height, srcBitmap.PixelFormat);
+				Drawing.Bitmap destBitmap = new Drawing.Bitmap(srcBitmap.Width, srcBitmap.Height, srcBitmap.PixelFormat);
 
 				Imaging.BitmapData srcData = srcBitmap.LockBits(new Drawing.Rectangle(0, 0, srcBitmap.Width, srcBitmap.Height), Imaging.ImageLockMode.ReadOnly, srcBitmap.PixelFormat);
-				Imaging.BitmapData tarData = sim.LockBits(new Drawing.Rectangle(0, 0, sim.Width, sim.Height), Imaging.ImageLockMode.WriteOnly, sim.PixelFormat);
+				Imaging.BitmapData tarData = destBitmap.LockBits(new Drawing.Rectangle(0, 0, destBitmap.Width, destBitmap.Height), Imaging.ImageLockMode.WriteOnly, destBitmap.PixelFormat);
 				CopyMemory(tarData.Scan0, srcData.Scan0, srcData.Stride * srcData.Height);
 				srcBitmap.UnlockBits(srcData);
-				sim.UnlockBits(tarData);
+				destBitmap.UnlockBits(tarData);
 
 				// every Bitmap created has a empty palette. So only set the palette if it has been set yet.
-				if (srcBitmap.Palette.Entries.Length != 0) { sim.Palette = srcBitmap.Palette; }
+				if (srcBitmap.Palette.Entries.Length != 0) { destBitmap.Palette = srcBitmap.Palette; }
 
-				return sim;
+				return destBitmap;
 
 			}
 

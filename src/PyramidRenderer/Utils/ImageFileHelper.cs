@@ -250,9 +250,9 @@ namespace PyramidRenderer.Utils
 				{
 					try
 					{
-						using (var open = new TiffFileReader(filename))
+						using (var reader = new TiffFileReader(filename))
 						{
-							if (open.HasFeiXtPrivateData || open.HasFeiXmlPrivateData)
+							if (reader.HasFeiXtPrivateData || reader.HasFeiXmlPrivateData)
 							{
 								useTiffParser = true;
 							}
@@ -394,7 +394,7 @@ namespace PyramidRenderer.Utils
 				return string.Empty;
 			}
 
-			TiffTag tiffTag = (TiffTag)(int)tagIndex;
+			TiffTag tiffTag = (TiffTag)tagIndex;
 			FieldValue[] field = tiff.GetField(tiffTag);
 			if (field != null && field.Length > valueIndex)
 			{
@@ -680,7 +680,7 @@ namespace PyramidRenderer.Utils
 		private IEnumerable<ImagePart> GetImageInStripes()
 		{
 			int stripeHeight;
-			int stripecount;
+			int stripeCount;
 			using (System.IO.Stream imageStream = new FileStream(filename, FileMode.Open, FileAccess.Read, FileShare.Read))
 			{
 				BitmapDecoder decoder;
@@ -710,8 +710,8 @@ namespace PyramidRenderer.Utils
 				var correctFormat = bmpSource.Format != PixelFormat ? (BitmapSource)new FormatConvertedBitmap(bmpSource, PixelFormat, null, 0.0) : bmpSource;
 
 				stripeHeight = CalculateStripeHeight(correctFormat.PixelWidth);
-				stripecount = (int)Math.Ceiling((double)correctFormat.PixelHeight / (double)stripeHeight);
-				for (int stripeIndex = 0; stripeIndex < stripecount; stripeIndex++)
+				stripeCount = (int)Math.Ceiling((double)correctFormat.PixelHeight / stripeHeight);
+				for (int stripeIndex = 0; stripeIndex < stripeCount; stripeIndex++)
 				{
 					var rect = new System.Windows.Int32Rect(0, stripeIndex * stripeHeight, correctFormat.PixelWidth, stripeHeight);
 					if (rect.Y + rect.Height > correctFormat.PixelHeight)
@@ -720,7 +720,7 @@ namespace PyramidRenderer.Utils
 					}
 					var cropped = new CroppedBitmap(correctFormat, rect);
 
-					Progress = (double)imageStream.Position / (double)imageStream.Length;
+					Progress = (double)imageStream.Position / imageStream.Length;
 					yield return new ImagePart(new Rectangle(rect.X, rect.Y, rect.Width, rect.Height), ImageBuffer.FromBitmapSource(cropped));
 				}
 			}
@@ -768,7 +768,7 @@ namespace PyramidRenderer.Utils
 					{
 						rect.Height = height - rect.Y;
 					}
-					Progress = (double)i / (double)stripeCount;
+					Progress = (double)i / stripeCount;
 					for (int row = 0; row < rect.Height; row++)
 					{
 						tiff.ReadScanline(buffer, row * scanlineSize, currentScanline++, 0);
@@ -801,10 +801,10 @@ namespace PyramidRenderer.Utils
 			}
 		}
 
-		private int CalculateStripeHeight(int pixeWidth)
+		private int CalculateStripeHeight(int pixelWidth)
 		{
 			int stripeHeight = 1024;
-			while ((stripeHeight + 1024) * pixeWidth < 8388608)
+			while ((stripeHeight + 1024) * pixelWidth < MaxImageSize)
 			{
 				stripeHeight += 1024;
 			}
@@ -833,7 +833,7 @@ namespace PyramidRenderer.Utils
 			int numberOfStrips = tiff.NumberOfStrips();
 			int rowsPerStrip = tiff.RowsPerStrip();
 			int stripsPerStripe = 1;
-			while ((stripsPerStripe + 1) * tiff.StripSize() < 8388608 && stripsPerStripe < numberOfStrips)
+			while ((stripsPerStripe + 1) * tiff.StripSize() < MaxImageSize && stripsPerStripe < numberOfStrips)
 			{
 				stripsPerStripe++;
 			}
@@ -873,7 +873,7 @@ namespace PyramidRenderer.Utils
 					for (int i = 0; i < numStripes - 1; i++)
 					{
 						ReadStripe(tiff, stripsPerStripe, stripsData, rect, pointer, i * stripsPerStripe);
-						Progress = (double)i / (double)numStripes;
+						Progress = (double)i / numStripes;
 						if (tiff.PixelFormat() != PixelFormat)
 						{
 							var bmSource = BitmapSource.Create(width, stripeHeight, 96.0, 96.0, tiff.PixelFormat(), null,
@@ -1023,35 +1023,35 @@ namespace PyramidRenderer.Utils
 				byte* outputRow = output;
 				for (int j = 0; j < inputStride; j += (inputComponentSize * numComponents))
 				{
-					ushort maxComponent;
+					ushort component;
 					if (inputComponentSize == 1)
 					{
-						maxComponent = *inputRow;
+						component = *inputRow;
 					}
 					else
 					{
-						maxComponent = *((ushort*)inputRow);
+						component = *((ushort*)inputRow);
 					}
 
-					if (maxComponent > max)
+					if (component > max)
 					{
-						max = maxComponent;
+						max = component;
 					}
 
 					if (outputPixelSize == 1)
 					{
 						if (inputComponentSize == 1)
 						{
-							*outputRow = (byte)maxComponent;
+							*outputRow = (byte)component;
 						}
 						else
 						{
-							*outputRow = (byte)(maxComponent / 256);
+							*outputRow = (byte)(component / 256);
 						}
 					}
 					else
 					{
-						*((ushort*)outputRow) = maxComponent;
+						*((ushort*)outputRow) = component;
 					}
 
 					inputRow += inputComponentSize * numComponents;
@@ -1109,8 +1109,7 @@ namespace PyramidRenderer.Utils
 					int y = row * tileHeight;
 					if (y + tileHeight > height)
 					{
-						int newHeight = height - y;
-						rect.Height = newHeight;
+						rect.Height = height - y;
 					}
 					for (int column = 0; column < columns; column++)
 					{
@@ -1127,8 +1126,7 @@ namespace PyramidRenderer.Utils
 
 						if (x + tileWidth > width)
 						{
-							int newWidth = width - x;
-							rect.Width = newWidth;
+							rect.Width = width - x;
 						}
 
 						Progress = (double)(row * columns + column) / (rows * columns);
@@ -1252,8 +1250,7 @@ namespace PyramidRenderer.Utils
 					int y = row * actualTileHeight;
 					if (y + actualTileHeight > height)
 					{
-						int newHeight = height - y;
-						rect.Height = newHeight;
+						rect.Height = height - y;
 					}
 
 					for (int column = 0; column < columns; ++column)
@@ -1261,8 +1258,7 @@ namespace PyramidRenderer.Utils
 						int x = column * actualTileWidth;
 						if (x + actualTileWidth > width)
 						{
-							int newWidth = width - x;
-							rect.Width = newWidth;
+							rect.Width = width - x;
 						}
 
 						int channel;
@@ -1291,11 +1287,11 @@ namespace PyramidRenderer.Utils
 							{
 								ConvertRGBToGrayscale(inputPointer, convertedPointer, inputTileStride, convertedDataStride,
 									rect.Height, imageInfo.ColorChannels, imageInfo.PixelTypeSize,
-									PixelFormat.BitsPerPixel / 8, out var maxColor, out var maxChannel);
+									PixelFormat.BitsPerPixel / 8, out var maxColor, out var tileMaxComponent);
 
-								if (maxChannel > maxComponent)
+								if (tileMaxComponent > maxComponent)
 								{
-									maxComponent = maxChannel;
+									maxComponent = tileMaxComponent;
 									mainColor = maxColor;
 								}
 							}
@@ -1329,7 +1325,7 @@ namespace PyramidRenderer.Utils
 							tileBuffer = new ImageBuffer(inputPointer, inputTileStride, rect.Height, rect.Width, imageInfo.PixelFormat);
 						}
 
-						Progress = (double)(row * columns + column) / (double)(rows * columns);
+						Progress = (double)(row * columns + column) / (rows * columns);
 						yield return new ImagePart(new Rectangle(x, y, rect.Width, rect.Height), tileBuffer);
 					}
 				}

@@ -258,7 +258,6 @@ namespace PyramidRenderer.Utils
                     int destStride = destImage.Descriptor.StrideY;
                     byte* src = (byte*)bD.Scan0.ToPointer();
                     byte* drc = (byte*)dest.ToPointer();
-                    int bp = bytesPerPixel;
                     int destStrideX = destImage.Descriptor.StrideX;
 
                     if (ChannelSwapping)
@@ -272,7 +271,7 @@ namespace PyramidRenderer.Utils
                                 if (iA >= 0) a = lsrc[iA]; else a = 255;
                                 ldrc[jR] = r; ldrc[jG] = g; ldrc[jB] = b;
                                 if (jA >= 0) ldrc[jA] = a;
-                                lsrc += bp;
+                                lsrc += bytesPerPixel;
                                 ldrc += destStrideX;
                             }
                             src += srcStride;
@@ -492,8 +491,7 @@ namespace PyramidRenderer.Utils
                 byte* lsrc = (byte*)src.ToPointer(), ldest = (byte*)dest.ToPointer();
                 for (int h = 0; h < subRect.Height; h++)
                 {
-                    byte* lsrc_rowEnd = lsrc;
-                    memcpy((IntPtr)ldest, (IntPtr)lsrc_rowEnd, new UIntPtr((uint)(subRect.Width * srcBytesPerPixel)));
+                    memcpy((IntPtr)ldest, (IntPtr)lsrc, new UIntPtr((uint)(subRect.Width * srcBytesPerPixel)));
                     lsrc += srcScanWidth;
                     ldest += destScanWidth;
                 }
@@ -576,8 +574,7 @@ namespace PyramidRenderer.Utils
                 long lsrc = (long)src, ldest = (long)dest;
                 for (int h = 0; h < subRect.Height; h++)
                 {
-                    long lsrc_rowEnd = lsrc;
-                    memcpy((IntPtr)ldest, (IntPtr)lsrc_rowEnd, new UIntPtr((uint)(subRect.Width * srcBytesPerPixel)));
+                    memcpy((IntPtr)ldest, (IntPtr)lsrc, new UIntPtr((uint)(subRect.Width * srcBytesPerPixel)));
                     lsrc += srcStride;
                     ldest += destScanWidth;
                 }
@@ -697,8 +694,7 @@ namespace PyramidRenderer.Utils
                 byte* lsrc = (byte*)src.ToPointer(), ldest = (byte*)dest.ToPointer();
                 for (int h = 0; h < srcImage.Descriptor.Height; h++)
                 {
-                    byte* lsrc_rowEnd = lsrc;
-                    memcpy((IntPtr)ldest, (IntPtr)lsrc_rowEnd, new UIntPtr((uint)(srcImage.Descriptor.Width * srcBytesPerPixel)));
+                    memcpy((IntPtr)ldest, (IntPtr)lsrc, new UIntPtr((uint)(srcImage.Descriptor.Width * srcBytesPerPixel)));
                     lsrc += srcScanWidth;
                     ldest += destScanWidth;
                 }
@@ -746,7 +742,7 @@ namespace PyramidRenderer.Utils
         /// <returns>New 24-bit RGB image</returns>
         public static RawImage Convert32BGRATo24RGB(RawImage srcImage)
         {
-            RawImage img = new RawImage(srcImage.Descriptor.Size, Fei.Imaging.RawImage.Encoding.RGB, 24, RawImage.Access.ReadWrite);
+            RawImage img = new RawImage(srcImage.Descriptor.Size, RawImage.Encoding.RGB, 24, RawImage.Access.ReadWrite);
             Convert32BGRATo24RGB(srcImage, img);
             return img;
         }
@@ -778,9 +774,9 @@ namespace PyramidRenderer.Utils
                         for (int j = 0; j < srcImage.Descriptor.Width; j++)
                         {
                             byte b = src[0], g = src[1], r = src[2], a = src[3];
-                            b = (byte)((((int)b) * ((int)a)) / 255);
-                            g = (byte)((((int)g) * ((int)a)) / 255);
-                            r = (byte)((((int)r) * ((int)a)) / 255);
+                            b = (byte)(b * a / 255);
+                            g = (byte)(g * a / 255);
+                            r = (byte)(r * a / 255);
 
                             dest[0] = r;
                             dest[1] = g;
@@ -797,7 +793,7 @@ namespace PyramidRenderer.Utils
 
         public static RawImage Convert24RGBTo32BGRA(RawImage srcImage)
         {
-            RawImage img = new RawImage(srcImage.Descriptor.Size, Fei.Imaging.RawImage.Encoding.BGRA, 32, RawImage.Access.ReadWrite);
+            RawImage img = new RawImage(srcImage.Descriptor.Size, RawImage.Encoding.BGRA, 32, RawImage.Access.ReadWrite);
             Convert24RGBTo32BGRA(srcImage, img);
             return img;
         }
@@ -857,7 +853,6 @@ namespace PyramidRenderer.Utils
             int h = image.PixelHeight;
             int w = image.PixelWidth;
             int destStride = image.BackBufferStride;
-            int bp = 4;
             for (int i = 0; i < h; i++)
             {
                 src = pBuffer;
@@ -865,13 +860,13 @@ namespace PyramidRenderer.Utils
                 for (int j = 0; j < w; j++)
                 {
                     byte b = src[0], g = src[1], r = src[2], a = src[3];
-                    b = (byte)((((int)b) * ((int)a)) / 255);
-                    g = (byte)((((int)g) * ((int)a)) / 255);
-                    r = (byte)((((int)r) * ((int)a)) / 255);
+                    b = (byte)(b * a / 255);
+                    g = (byte)(g * a / 255);
+                    r = (byte)(r * a / 255);
 
                     src[0] = b; src[1] = g; src[2] = r; src[3] = 255;
 
-                    src += bp;
+                    src += 4;
                 }
                 pBuffer += destStride;
             }
@@ -879,7 +874,7 @@ namespace PyramidRenderer.Utils
 
             image.Unlock();
         }
-        public static unsafe RawImage Recode(RawImage srcImage, Fei.Imaging.RawImage.Encoding encoding, int bits)
+        public static unsafe RawImage Recode(RawImage srcImage, RawImage.Encoding encoding, int bits)
         {
             RawImage destImage;
             RawImage.ReadAccessor<System.Drawing.Color> rgbaSource = null;
@@ -994,18 +989,17 @@ namespace PyramidRenderer.Utils
                         else
                             if (srcImage.Descriptor.Bits == 8)
                         {
-                            byte* g8 = (byte*)plrc;
-                            r = *g8;
+                            r = *plrc;
                             g = r;
                             b = r;
                         }
                         else
                         {
                             ushort* g16 = (ushort*)plrc;
-                            byte ConvertedValue = Grayscale16BitToRgb(*g16);
-                            r = ConvertedValue;
-                            g = ConvertedValue;
-                            b = ConvertedValue;
+                            byte convertedValue = Grayscale16BitToRgb(*g16);
+                            r = convertedValue;
+                            g = convertedValue;
+                            b = convertedValue;
                         }
 
                         if (!destIsGray)
@@ -1018,8 +1012,7 @@ namespace PyramidRenderer.Utils
                         else
                             if (destImage.Descriptor.Bits == 8)
                         {
-                            byte* g8 = (byte*)pldest;
-                            *g8 = RgbTo8BitGrayscale(r, g, b);
+                            *pldest = RgbTo8BitGrayscale(r, g, b);
                         }
                         else
                         {
@@ -1110,26 +1103,26 @@ namespace PyramidRenderer.Utils
         /// Stretches the contrast of a 16-bit image across the whole scale and converts the result to an 8-bit grayscale image.
         /// Images of any other bit depth are returned unchanged.
         /// </summary>
-        /// <param name="bitmapSource2">Image bitmap source, in 16 bit pixel format.</param>
+        /// <param name="bitmapSource">Image bitmap source, in 16 bit pixel format.</param>
         /// <param name="min">Minimum pixel value mapped to black.</param>
         /// <param name="max">Maximum pixel value mapped to white. When 0, minimum and maximum are taken from the image.</param>
         /// <returns>
         /// Gray8 image with contrast redistributed across the whole scale using histogram stretch.
         /// </returns>
-        public static unsafe BitmapSource Recode(BitmapSource bitmapSource2, ushort min, ushort max)
+        public static unsafe BitmapSource Recode(BitmapSource bitmapSource, ushort min, ushort max)
         {
-            if (bitmapSource2.Format.BitsPerPixel == 16)
+            if (bitmapSource.Format.BitsPerPixel == 16)
             {
-                WriteableBitmap bit = new WriteableBitmap(bitmapSource2);
+                WriteableBitmap bit = new WriteableBitmap(bitmapSource);
                 bit.Lock();
 
                 if (max <= 0)
                 {
-                    min = 65535;
+                    min = ushort.MaxValue;
                     max = 0;
 
-                    for (int y = 0; y < bitmapSource2.PixelHeight; y++)
-                        for (int x = 0; x < bitmapSource2.PixelWidth; x++)
+                    for (int y = 0; y < bitmapSource.PixelHeight; y++)
+                        for (int x = 0; x < bitmapSource.PixelWidth; x++)
                         {
                             byte* pointer = (byte*)bit.BackBuffer.ToPointer();
                             pointer += y * bit.BackBufferStride;
@@ -1143,38 +1136,38 @@ namespace PyramidRenderer.Utils
                 }
 
                 ushort diff = (ushort)(max - min);
-                for (int y = 0; y < bitmapSource2.PixelHeight; y++)
-                    for (int x = 0; x < bitmapSource2.PixelWidth; x++)
+                for (int y = 0; y < bitmapSource.PixelHeight; y++)
+                    for (int x = 0; x < bitmapSource.PixelWidth; x++)
                     {
                         byte* pointer = (byte*)bit.BackBuffer.ToPointer();
                         pointer += y * bit.BackBufferStride;
                         pointer += x * 2;
                         ushort value = *((ushort*)pointer);
 
-                        double calc = (double)(value - min) / (double)diff * 65535;
+                        double calc = (double)(value - min) / diff * ushort.MaxValue;
 
-                        if (calc > 65535) value = 65535;
+                        if (calc > ushort.MaxValue) value = ushort.MaxValue;
                         else
                             if (calc < 0) value = 0;
                         else
                             value = (ushort)calc;
                         *((ushort*)pointer) = value;
                     }
-                bit.AddDirtyRect(new Int32Rect(0, 0, bitmapSource2.PixelWidth, bitmapSource2.PixelHeight));
+                bit.AddDirtyRect(new Int32Rect(0, 0, bitmapSource.PixelWidth, bitmapSource.PixelHeight));
                 bit.Unlock();
 
                 // Convert to 8 bit grayscale
 
-                bitmapSource2 = bit;
+                bitmapSource = bit;
                 FormatConvertedBitmap fcb = new FormatConvertedBitmap();
                 fcb.BeginInit();
-                fcb.Source = bitmapSource2;
+                fcb.Source = bitmapSource;
                 fcb.DestinationFormat = PixelFormats.Gray8;
                 fcb.EndInit();
 
-                bitmapSource2 = fcb;
+                bitmapSource = fcb;
             }
-            return bitmapSource2;
+            return bitmapSource;
         }
 
 
@@ -1202,17 +1195,17 @@ namespace PyramidRenderer.Utils
                 int rasterStride = GetStride(bitmap.Width, System.Windows.Media.PixelFormats.Rgb24);
                 for (int i = 0, j = 0; i < bitmap.Height; i++, pBitmapBuffer += bitmapData.Stride, j += rasterStride)
                 {
-                    int j2 = j;
+                    int rasterIndex = j;
                     byte* p = pBitmapBuffer;
 
                     for (int k = 0; k < bitmap.Width; k++)
                     {
                         byte b = p[0], g = p[1], r = p[2];
-                        raster[j2] = r;
-                        raster[j2+1] = g;
-                        raster[j2+2] = b;
+                        raster[rasterIndex] = r;
+                        raster[rasterIndex+1] = g;
+                        raster[rasterIndex+2] = b;
                         p += 4;
-                        j2 += 3;
+                        rasterIndex += 3;
                     }
                 }
             }
@@ -1318,7 +1311,7 @@ namespace PyramidRenderer.Utils
                 ushort min, max;
                 if (normalizedMax <= 0)
                 {
-                    min = 65535;
+                    min = ushort.MaxValue;
                     max = 0;
                     for (int y = 0; y < bitmapSource.PixelHeight; y++)
                         for (int x = 0; x < bitmapSource.PixelWidth; x++)
@@ -1347,9 +1340,9 @@ namespace PyramidRenderer.Utils
                         pointer += x * 2;
                         ushort value = *((ushort*)pointer);
 
-                        double calc = (double)(value - min) / (double)diff * 65535;
+                        double calc = (double)(value - min) / diff * ushort.MaxValue;
 
-                        if (calc > 65535) value = 65535;
+                        if (calc > ushort.MaxValue) value = ushort.MaxValue;
                         else
                             if (calc < 0) value = 0;
                         else
@@ -1367,7 +1360,7 @@ namespace PyramidRenderer.Utils
                 byte min, max;
                 if (normalizedMax <= 0)
                 {
-                    min = 255;
+                    min = byte.MaxValue;
                     max = 0;
                     for (int y = 0; y < bitmapSource.PixelHeight; y++)
                         for (int x = 0; x < bitmapSource.PixelWidth; x++)
@@ -1375,7 +1368,7 @@ namespace PyramidRenderer.Utils
                             byte* pointer = (byte*)bit.BackBuffer.ToPointer();
                             pointer += y * bit.BackBufferStride;
                             pointer += x;
-                            byte value = *((byte*)pointer);
+                            byte value = *pointer;
                             if (value > max)
                                 max = value;
                             if (value < min)
@@ -1395,16 +1388,16 @@ namespace PyramidRenderer.Utils
                         byte* pointer = (byte*)bit.BackBuffer.ToPointer();
                         pointer += y * bit.BackBufferStride;
                         pointer += x;
-                        byte value = *((byte*)pointer);
+                        byte value = *pointer;
 
-                        double calc = (double)(value - min) / (double)diff * 255;
+                        double calc = (double)(value - min) / diff * byte.MaxValue;
 
-                        if (calc > 255) value = 255;
+                        if (calc > byte.MaxValue) value = byte.MaxValue;
                         else
                             if (calc < 0) value = 0;
                         else
                             value = (byte)calc;
-                        *((byte*)pointer) = value;
+                        *pointer = value;
                     }
                 bit.AddDirtyRect(new Int32Rect(0, 0, bitmapSource.PixelWidth, bitmapSource.PixelHeight));
                 bit.Unlock();

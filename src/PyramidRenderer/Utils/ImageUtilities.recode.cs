@@ -37,7 +37,7 @@ namespace PyramidRenderer.Utils
         /// <param name="image">The image.</param>
         public static RawImage To8BitGrayscale(RawImage image)
         {
-            return Ripl.Conversions.Recode(image, 8, Fei.Imaging.RawImage.Encoding.Gray);
+            return Ripl.Conversions.Recode(image, 8, RawImage.Encoding.Gray);
         }
 
         /// <summary>
@@ -46,7 +46,7 @@ namespace PyramidRenderer.Utils
         /// <param name="image">The image.</param>
         public static RawImage To16BitGrayscale(RawImage image)
         {
-            return Ripl.Conversions.Recode(image, 16, Fei.Imaging.RawImage.Encoding.Gray);
+            return Ripl.Conversions.Recode(image, 16, RawImage.Encoding.Gray);
         }
 
         /// <summary>
@@ -60,7 +60,7 @@ namespace PyramidRenderer.Utils
             double high = 1 - outlierFraction;
             using (RawImage normalized = Ripl.Basic.Normalize(image, low, high))
             {
-                return Ripl.Conversions.Recode(normalized, 8, Fei.Imaging.RawImage.Encoding.Gray);
+                return Ripl.Conversions.Recode(normalized, 8, RawImage.Encoding.Gray);
             }
         }
 
@@ -70,7 +70,7 @@ namespace PyramidRenderer.Utils
             double high = 1 - outlierFraction;
             using (RawImage normalized = Ripl.Basic.Normalize(image, low, high))
             {
-                return Ripl.Conversions.Recode(normalized, 16, Fei.Imaging.RawImage.Encoding.Gray);
+                return Ripl.Conversions.Recode(normalized, 16, RawImage.Encoding.Gray);
             }
         }
     }

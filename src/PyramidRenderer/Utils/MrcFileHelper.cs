@@ -40,7 +40,7 @@ namespace PyramidRenderer.Utils
 
         public IEnumerable<ImageFileHelper.ImagePart> GetImageStripes(int imageIndex, int stripeHeight)
         {
-            this.ThrowIfNotsupportedEncoding();
+            this.ThrowIfNotSupportedEncoding();
 
             FileStream fs = null;
             BinaryReader reader = null;
@@ -71,16 +71,16 @@ namespace PyramidRenderer.Utils
                 byte[] readBuffer = this.GetOrCreateBuffer((int)bufferSize);
 
                 int readStripesHeight = 0;
-                int bytesToRead = Math.Min(this.header.Height - readStripesHeight, stripeHeight);
-                while (bytesToRead > 0)
+                int rowsToRead = Math.Min(this.header.Height - readStripesHeight, stripeHeight);
+                while (rowsToRead > 0)
                 {
-                    reader.Read(this.buffer, 0, bytesToRead * strideY);
-                    readStripesHeight += bytesToRead;
+                    reader.Read(this.buffer, 0, rowsToRead * strideY);
+                    readStripesHeight += rowsToRead;
 
-                    yield return this.CreateImagePart(readBuffer, 0, this.header.Height - readStripesHeight, this.header.Width, bytesToRead, strideY);
+                    yield return this.CreateImagePart(readBuffer, 0, this.header.Height - readStripesHeight, this.header.Width, rowsToRead, strideY);
 
                     this.Progress = (double)readStripesHeight / this.header.Height;
-                    bytesToRead = Math.Min(this.header.Height - readStripesHeight, stripeHeight);
+                    rowsToRead = Math.Min(this.header.Height - readStripesHeight, stripeHeight);
                 }
                 this.Progress = 1;
             }
@@ -141,7 +141,7 @@ namespace PyramidRenderer.Utils
             }
         }
 
-        private void ThrowIfNotsupportedEncoding()
+        private void ThrowIfNotSupportedEncoding()
         {
             if (!this.pixelFormat.HasValue)
             {
@@ -177,7 +177,7 @@ namespace PyramidRenderer.Utils
             return this.buffer;
         }
 
-        private ImageBuffer GetOrCreateWriteableBitmap(int width, int height, PixelFormat format)
+        private ImageBuffer GetOrCreateImageBuffer(int width, int height, PixelFormat format)
         {
             // If an image already exists and has the right size, return it
             if (this.imageBuffer != null && this.imageBuffer.Width >= width && this.imageBuffer.Height >= height && this.imageBuffer.Format == format)
@@ -221,9 +221,9 @@ namespace PyramidRenderer.Utils
 
         private ImageFileHelper.ImagePart CreateImagePart(byte[] buffer, int x, int y, int width, int height, int stride)
         {
-            this.ThrowIfNotsupportedEncoding();
+            this.ThrowIfNotSupportedEncoding();
 
-            var wb = this.GetOrCreateWriteableBitmap(width, height, this.pixelFormat.Value);
+            var wb = this.GetOrCreateImageBuffer(width, height, this.pixelFormat.Value);
 
             // Copy pixels from buffer to image
             IntPtr destPtr = wb.Buffer; // Dest bitmap location data
@@ -236,8 +236,7 @@ namespace PyramidRenderer.Utils
             }
 
             // Create the ImagePart
-            ImageFileHelper.ImagePart imagePart = new ImageFileHelper.ImagePart(region, wb);
-            return imagePart;
+            return new ImageFileHelper.ImagePart(region, wb);
         }
 
         public int PixelWidth => this.header.Width;

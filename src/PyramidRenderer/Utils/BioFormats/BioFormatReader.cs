@@ -69,19 +69,19 @@ namespace PyramidRenderer.Utils.BioFormats
                 currExePath = Path.Combine(executingPath, bioFormatsLocation);
             }
 
-            string jarsPath = currExePath + @"\java\jars\";
-            if (!Directory.Exists(jarsPath))
+            string jarsDirectory = currExePath + jarsPath;
+            if (!Directory.Exists(jarsDirectory))
             {
                 throw new Exception("Jars directory is not available.");
             }
-            string jarFiles = jarsPath + bioformatsPackage + ";" + jarsPath + mapsBridgePackage;
+            string jarFiles = jarsDirectory + bioformatsPackage + ";" + jarsDirectory + mapsBridgePackage;
 
-            string jrePath = currExePath + @"\java\jre\bin";
-            if (!Directory.Exists(jrePath))
+            string jreDirectory = currExePath + jrePath;
+            if (!Directory.Exists(jreDirectory))
             {
                 throw new Exception("JRE directory is not available.");
             }
-            javaCmd = jrePath + @"\" + javaExe;
+            javaCmd = jreDirectory + @"\" + javaExe;
             if (!File.Exists(javaCmd))
             {
                 throw new Exception("Java executable is not available.");
@@ -260,7 +260,7 @@ namespace PyramidRenderer.Utils.BioFormats
             CreateJavaProcess();
 
             string command = @"canRead" + "\t" + filename + "\n";
-            WriteToStandardOutput(command);
+            WriteToStandardInput(command);
             return Boolean.Parse(ReadStandardOutput());
         }
 
@@ -273,7 +273,7 @@ namespace PyramidRenderer.Utils.BioFormats
             CreateJavaProcess();
 
             string command = @"format" + "\t" + filename + "\n";
-            WriteToStandardOutput(command);
+            WriteToStandardInput(command);
             return ReadStandardOutput();
         }
 
@@ -295,7 +295,7 @@ namespace PyramidRenderer.Utils.BioFormats
             CreateJavaProcess();
 
             string command = getCommand + "\t" + filename + "\n";
-            WriteToStandardOutput(command);
+            WriteToStandardInput(command);
             if (int.TryParse(ReadStandardOutput(), out int optimalTileSize))
             {
                 return optimalTileSize;
@@ -344,11 +344,11 @@ namespace PyramidRenderer.Utils.BioFormats
             CreateJavaProcess();
 
             string command = "info" + "\t" + this.currentFileName + "\n";
-            WriteToStandardOutput(command);
+            WriteToStandardInput(command);
             var metadata = ReadStandardOutput().Trim().Split('\n');
 
-            var @coreDictionary = new SortedDictionary<string, BioFormatMetadata>();
-            var @imageplaneDictionary = new SortedDictionary<string, BioFormatMetadata>();
+            var coreDictionary = new SortedDictionary<string, BioFormatMetadata>();
+            var imageplaneDictionary = new SortedDictionary<string, BioFormatMetadata>();
 
             for (int i = 0; i < metadata.Count() / 2; i++)
             {
@@ -368,9 +368,9 @@ namespace PyramidRenderer.Utils.BioFormats
                 }
                 else
                 {
-                    if (@coreDictionary.ContainsKey(key))
+                    if (coreDictionary.ContainsKey(key))
                     {
-                        @coreDictionary[key].Add(value);
+                        coreDictionary[key].Add(value);
                     }
                     else
                     {
@@ -380,7 +380,7 @@ namespace PyramidRenderer.Utils.BioFormats
             }
             try
             {
-                var imageInfo = new ReaderImageInformation(currentFileName, @coreDictionary, @imageplaneDictionary);
+                var imageInfo = new ReaderImageInformation(currentFileName, coreDictionary, imageplaneDictionary);
                 if ((seriesId >= 0) && String.IsNullOrEmpty(imageInfo.ImageName))
                 {
                     imageInfo.ImageName = "Series #" + (seriesId + 1).ToString();
@@ -410,11 +410,11 @@ namespace PyramidRenderer.Utils.BioFormats
             }
             
             string command = "seriesCount" + "\n";
-            WriteToStandardOutput(command);
+            WriteToStandardInput(command);
             return Int32.Parse(ReadStandardOutput());
         }
 
-        private bool SetSeries(int serieId)
+        private bool SetSeries(int seriesId)
         {
             if (this.currentFileName == null)
             {
@@ -422,11 +422,11 @@ namespace PyramidRenderer.Utils.BioFormats
             }
             CreateJavaProcess();
 
-            string command = string.Format("series\t{0}\n", serieId);
-            WriteToStandardOutput(command);
+            string command = string.Format("series\t{0}\n", seriesId);
+            WriteToStandardInput(command);
             var status = ReadStandardOutput().Trim().Split(' ');
 
-            if ((status == null) || (status.Count() < 3) || (Int32.Parse(status[2]) != serieId))
+            if ((status == null) || (status.Count() < 3) || (Int32.Parse(status[2]) != seriesId))
             {
                 throw new Exception("Sets series setting error.");
             }
@@ -443,12 +443,12 @@ namespace PyramidRenderer.Utils.BioFormats
             string command = @"xml" + "\t";
             command += this.currentFileName;
             command += "\n";
-            WriteToStandardOutput(command);
+            WriteToStandardInput(command);
             string xml = ReadStandardOutput();
 
             string result = "";
             int currPos = 0;
-            int d = 0;
+            int depth = 0;
             string delim = "  ";
             string delims = "";
             int d1;
@@ -462,13 +462,13 @@ namespace PyramidRenderer.Utils.BioFormats
                     {
                         result += delims + s + "\n";
                     }
-                    bool word2 = false;
+                    bool closingTag = false;
                     if ((d1 + 1 < xml.Length) && (xml[d1 + 1] == '/'))
                     {
-                        word2 = true;
-                        if (d > 0)
+                        closingTag = true;
+                        if (depth > 0)
                         {
-                            d--;
+                            depth--;
                             delims = delims.Substring(0, delims.Length - delim.Length);
                         }
                     }
@@ -478,11 +478,11 @@ namespace PyramidRenderer.Utils.BioFormats
                     {
                         s = xml.Substring(currPos, d1 - currPos + 1);
                         result += delims + s + "\n";
-                        if (!word2)
+                        if (!closingTag)
                         {
                             if ((d1 == 0) || (xml[d1 - 1] != '/'))
                             {
-                                d++;
+                                depth++;
                                 delims += delim;
                             }
                         }
@@ -539,7 +539,7 @@ namespace PyramidRenderer.Utils.BioFormats
             }
 
             string command = GetDataRequestCommand(seriesId, x, width, y, height, z, timeId, channelId, JavaInternalBufferSizeMB);
-            WriteToStandardOutput(command);
+            WriteToStandardInput(command);
 
             int dataSize = width * height * imageInfos[seriesId].PixelTypeSize * imageInfos[seriesId].ColorChannels * (channelId >= 0 ? 1 : imageInfos[seriesId].Channels);
             return ReadStandardOutput(imageDataBuffer, Math.Min(dataSize, imageDataBuffer.Length));
@@ -569,7 +569,7 @@ namespace PyramidRenderer.Utils.BioFormats
             return command;
         }
 
-        private void WriteToStandardOutput(string command)
+        private void WriteToStandardInput(string command)
         {
             WaitForWithTimeout(() =>
             {

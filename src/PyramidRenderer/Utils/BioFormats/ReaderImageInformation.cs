@@ -18,9 +18,9 @@ namespace PyramidRenderer.Utils.BioFormats
         #region private fields
         private const string SpaceBetweenSlicesTag = "0018,0088";
         // ReSharper disable once InconsistentNaming
-        private string[] lenghtUnitXYZ;
+        private string[] lengthUnitXYZ;
         // ReSharper disable once InconsistentNaming
-        private bool[] lenghtUnitIsAvailableXYZ;
+        private bool[] lengthUnitIsAvailableXYZ;
         // ReSharper disable once InconsistentNaming
         private string[] planeUnitXYZ;
         // ReSharper disable once InconsistentNaming
@@ -136,8 +136,8 @@ namespace PyramidRenderer.Utils.BioFormats
             //stage position
             ImagePlanePositionXYZ = new double[3];
             //plane unit and length for generic calculations (all dimensions need to have same unit)
-            lenghtUnitIsAvailableXYZ = new bool[3];
-            lenghtUnitXYZ = new string[3];
+            lengthUnitIsAvailableXYZ = new bool[3];
+            lengthUnitXYZ = new string[3];
             planeUnitIsAvailableXYZ = new bool[3];
             planeUnitXYZ = new string[3];
             MetaDataDictionary = metaDataDico;
@@ -362,12 +362,12 @@ namespace PyramidRenderer.Utils.BioFormats
         #region leica information
         private void LookForLifOrientationInfo()
         {
-            var matchingPair0 = MetaDataDictionary.Where(item => Regex.IsMatch(item.Key, "\\|FlipX", RegexOptions.IgnoreCase | RegexOptions.CultureInvariant)).FirstOrDefault();
-            var matchingPair1 = MetaDataDictionary.Where(item => Regex.IsMatch(item.Key, "\\|FlipY", RegexOptions.IgnoreCase | RegexOptions.CultureInvariant)).FirstOrDefault();
-            var matchingPair2 = MetaDataDictionary.Where(item => Regex.IsMatch(item.Key, "\\|SwapXY", RegexOptions.IgnoreCase | RegexOptions.CultureInvariant)).FirstOrDefault();
+            var flipX = MetaDataDictionary.Where(item => Regex.IsMatch(item.Key, "\\|FlipX", RegexOptions.IgnoreCase | RegexOptions.CultureInvariant)).FirstOrDefault();
+            var flipY = MetaDataDictionary.Where(item => Regex.IsMatch(item.Key, "\\|FlipY", RegexOptions.IgnoreCase | RegexOptions.CultureInvariant)).FirstOrDefault();
+            var swapXY = MetaDataDictionary.Where(item => Regex.IsMatch(item.Key, "\\|SwapXY", RegexOptions.IgnoreCase | RegexOptions.CultureInvariant)).FirstOrDefault();
 
             int tempValue;
-            if (matchingPair0.Value != null && matchingPair0.Value.TryParseInt(out tempValue) && tempValue > 0)
+            if (flipX.Value != null && flipX.Value.TryParseInt(out tempValue) && tempValue > 0)
             {
                 transform.Scale(1.0, -1.0);
                 if (planeUnitIsAvailableXYZ[0])
@@ -375,7 +375,7 @@ namespace PyramidRenderer.Utils.BioFormats
                     ImagePlanePositionXYZ[0] = -ImagePlanePositionXYZ[0];
                 }
             }
-            if (matchingPair1.Value != null && matchingPair1.Value.TryParseInt(out tempValue) && tempValue > 0)
+            if (flipY.Value != null && flipY.Value.TryParseInt(out tempValue) && tempValue > 0)
             {
                 transform.Scale(-1.0, 1.0);
                 if (planeUnitIsAvailableXYZ[1])
@@ -383,7 +383,7 @@ namespace PyramidRenderer.Utils.BioFormats
                     ImagePlanePositionXYZ[1] = -ImagePlanePositionXYZ[1];
                 }
             }
-            if (matchingPair2.Value != null && matchingPair2.Value.TryParseInt(out tempValue) && tempValue > 0)
+            if (swapXY.Value != null && swapXY.Value.TryParseInt(out tempValue) && tempValue > 0)
             {
                 transform.Rotate(-90.0);
                 transform.Scale(1.0, -1.0);
@@ -541,10 +541,10 @@ namespace PyramidRenderer.Utils.BioFormats
                 isAvailable = false;
             }
             else
-                if (lenghtUnitIsAvailableXYZ[planeIndex] && String.Compare(planeUnit, refFrame, StringComparison.InvariantCultureIgnoreCase) == 0)
+                if (lengthUnitIsAvailableXYZ[planeIndex] && String.Compare(planeUnit, refFrame, StringComparison.InvariantCultureIgnoreCase) == 0)
             {
                 //if refframe -> write lengthunit
-                planeUnit = lenghtUnitXYZ[planeIndex];
+                planeUnit = lengthUnitXYZ[planeIndex];
             }
             return isAvailable;
         }
@@ -595,51 +595,51 @@ namespace PyramidRenderer.Utils.BioFormats
         #region length
         private void InitLengthUnit()
         {
-            lenghtUnitIsAvailableXYZ = new bool[3];
+            lengthUnitIsAvailableXYZ = new bool[3];
             //stage sizes
             if (String.Compare(MetaDataDictionary["PixelsPhysicalSizeXUnit"][0], notAvailable, StringComparison.InvariantCultureIgnoreCase) == 0)
             {
-                lenghtUnitIsAvailableXYZ[0] = false;
+                lengthUnitIsAvailableXYZ[0] = false;
             }
             else
             {
-                lenghtUnitIsAvailableXYZ[0] = true;
-                lenghtUnitXYZ[0] = MetaDataDictionary["PixelsPhysicalSizeXUnit"][0];
+                lengthUnitIsAvailableXYZ[0] = true;
+                lengthUnitXYZ[0] = MetaDataDictionary["PixelsPhysicalSizeXUnit"][0];
             }
             if (String.Compare(MetaDataDictionary["PixelsPhysicalSizeYUnit"][0], notAvailable, StringComparison.InvariantCultureIgnoreCase) == 0)
             {
-                lenghtUnitIsAvailableXYZ[1] = false;
+                lengthUnitIsAvailableXYZ[1] = false;
             }
             else
             {
-                lenghtUnitIsAvailableXYZ[1] = true;
-                lenghtUnitXYZ[1] = MetaDataDictionary["PixelsPhysicalSizeYUnit"][0];
+                lengthUnitIsAvailableXYZ[1] = true;
+                lengthUnitXYZ[1] = MetaDataDictionary["PixelsPhysicalSizeYUnit"][0];
             }
             if (String.Compare(MetaDataDictionary["PixelsPhysicalSizeZUnit"][0], notAvailable, StringComparison.InvariantCultureIgnoreCase) == 0)
             {
-                lenghtUnitIsAvailableXYZ[2] = false;
+                lengthUnitIsAvailableXYZ[2] = false;
             }
             else
             {
-                lenghtUnitIsAvailableXYZ[2] = true;
-                lenghtUnitXYZ[2] = MetaDataDictionary["PixelsPhysicalSizeZUnit"][0];
+                lengthUnitIsAvailableXYZ[2] = true;
+                lengthUnitXYZ[2] = MetaDataDictionary["PixelsPhysicalSizeZUnit"][0];
             }
             if (DimensionXYZ[2] == 1)
             {
                 //check only plane parameters
-                if (lenghtUnitIsAvailableXYZ[0] && lenghtUnitIsAvailableXYZ[1] && lenghtUnitXYZ[0] == lenghtUnitXYZ[1])
+                if (lengthUnitIsAvailableXYZ[0] && lengthUnitIsAvailableXYZ[1] && lengthUnitXYZ[0] == lengthUnitXYZ[1])
                 {
                     LenghUnitIsAvailable = true;
-                    LenghUnit = lenghtUnitXYZ[0];
+                    LenghUnit = lengthUnitXYZ[0];
                 }
             }
             else
             {
                 //check all
-                if (lenghtUnitIsAvailableXYZ[0] && lenghtUnitIsAvailableXYZ[1] && lenghtUnitIsAvailableXYZ[2] && lenghtUnitXYZ[0] == lenghtUnitXYZ[1] && lenghtUnitXYZ[1] == lenghtUnitXYZ[2])
+                if (lengthUnitIsAvailableXYZ[0] && lengthUnitIsAvailableXYZ[1] && lengthUnitIsAvailableXYZ[2] && lengthUnitXYZ[0] == lengthUnitXYZ[1] && lengthUnitXYZ[1] == lengthUnitXYZ[2])
                 {
                     LenghUnitIsAvailable = true;
-                    LenghUnit = lenghtUnitXYZ[0];
+                    LenghUnit = lengthUnitXYZ[0];
                 }
             }
         }
