@@ -92,7 +92,7 @@ namespace PyramidRenderer
         public Size TileSize { get; private set; }
 
         public PerseusTileImageProvider(string fileSystemLocation, Size tileSize, string filePathTemplate, bool keepTopmost = false)
-            : this(fileSystemLocation, tileSize, filePathTemplate, 100 * 1024 * 1024, keepTopmost)
+            : this(fileSystemLocation, tileSize, filePathTemplate, PerseusBitmapCache.DefaultMaximumCacheSize, keepTopmost)
         {
         }
 

@@ -250,45 +250,45 @@ namespace PyramidRenderer.Utils
                         srcImage.PixelFormat, destImage.Descriptor.Encoding, destImage.Descriptor.Bits));
                 }
 
-                BitmapData bD = srcImage.LockBits(new Rectangle(0, 0, srcImage.Width, srcImage.Height),
+                BitmapData bitmapData = srcImage.LockBits(new Rectangle(0, 0, srcImage.Width, srcImage.Height),
                                                   ImageLockMode.ReadOnly, srcImage.PixelFormat);
                 try
                 {
-                    int srcStride = bD.Stride;
+                    int srcStride = bitmapData.Stride;
                     int destStride = destImage.Descriptor.StrideY;
-                    byte* src = (byte*)bD.Scan0.ToPointer();
-                    byte* drc = (byte*)dest.ToPointer();
+                    byte* src = (byte*)bitmapData.Scan0.ToPointer();
+                    byte* dst = (byte*)dest.ToPointer();
                     int destStrideX = destImage.Descriptor.StrideX;
 
                     if (ChannelSwapping)
-                        for (int i = 0; i < bD.Height; i++)
+                        for (int i = 0; i < bitmapData.Height; i++)
                         {
                             byte* lsrc = src;
-                            byte* ldrc = drc;
+                            byte* ldest = dst;
                             for (int j = 0; j < srcImage.Width; j++)
                             {
                                 byte r = lsrc[iR], g = lsrc[iG], b = lsrc[iB], a;
                                 if (iA >= 0) a = lsrc[iA]; else a = 255;
-                                ldrc[jR] = r; ldrc[jG] = g; ldrc[jB] = b;
-                                if (jA >= 0) ldrc[jA] = a;
+                                ldest[jR] = r; ldest[jG] = g; ldest[jB] = b;
+                                if (jA >= 0) ldest[jA] = a;
                                 lsrc += bytesPerPixel;
-                                ldrc += destStrideX;
+                                ldest += destStrideX;
                             }
                             src += srcStride;
-                            drc += destStride;
+                            dst += destStride;
                         }
                     else
-                        for (int i = 0; i < bD.Height; i++)
+                        for (int i = 0; i < bitmapData.Height; i++)
                         {
-                            memcpy((IntPtr)drc, (IntPtr)src, new UIntPtr((uint)(srcImage.Width * bytesPerPixel)));
+                            memcpy((IntPtr)dst, (IntPtr)src, new UIntPtr((uint)(srcImage.Width * bytesPerPixel)));
                             src += srcStride;
-                            drc += destStride;
+                            dst += destStride;
                         }
 
                 }
                 finally
                 {
-                    srcImage.UnlockBits(bD);
+                    srcImage.UnlockBits(bitmapData);
                 }
             }
             catch (Exception)
@@ -960,11 +960,11 @@ namespace PyramidRenderer.Utils
                 int strideDest = destImage.Descriptor.StrideY;
                 for (int i = 0; i < srcImage.Descriptor.Height; i++)
                 {
-                    byte* plrc;
+                    byte* plsrc;
                     if (!srcIsGray)
-                        plrc = (byte*)rgbaSource.Ptr(offsetsrc).ToPointer();
+                        plsrc = (byte*)rgbaSource.Ptr(offsetsrc).ToPointer();
                     else
-                        plrc = (byte*)(srcImage.Descriptor.Bits == 8 ? grayscale8Source.Ptr(offsetsrc).ToPointer() : grayscale16Source.Ptr(offsetsrc).ToPointer());
+                        plsrc = (byte*)(srcImage.Descriptor.Bits == 8 ? grayscale8Source.Ptr(offsetsrc).ToPointer() : grayscale16Source.Ptr(offsetsrc).ToPointer());
 
                     byte* pldest;
                     if (!destIsGray)
@@ -981,21 +981,21 @@ namespace PyramidRenderer.Utils
 
                         if (!srcIsGray)
                         {
-                            r = plrc[iR];
-                            g = plrc[iG];
-                            b = plrc[iB];
-                            if (iA != -1) a = plrc[iA];
+                            r = plsrc[iR];
+                            g = plsrc[iG];
+                            b = plsrc[iB];
+                            if (iA != -1) a = plsrc[iA];
                         }
                         else
                             if (srcImage.Descriptor.Bits == 8)
                         {
-                            r = *plrc;
+                            r = *plsrc;
                             g = r;
                             b = r;
                         }
                         else
                         {
-                            ushort* g16 = (ushort*)plrc;
+                            ushort* g16 = (ushort*)plsrc;
                             byte convertedValue = Grayscale16BitToRgb(*g16);
                             r = convertedValue;
                             g = convertedValue;
@@ -1020,7 +1020,7 @@ namespace PyramidRenderer.Utils
                             *g16 = RgbTo16BitGreyscale(r, g, b);
                         }
 
-                        plrc += srcImage.Descriptor.StrideX;
+                        plsrc += srcImage.Descriptor.StrideX;
                         pldest += destImage.Descriptor.StrideX;
                     }
                     offsetsrc += strideSrc;
