@@ -418,11 +418,11 @@ namespace PyramidRenderer
 
         protected void OnQueuedImageLoaded(System.Drawing.Image image, int level, int column, int row)
         {
-            var tmp = QueuedImageLoaded;
-            if (tmp != null)
+            var handler = QueuedImageLoaded;
+            if (handler != null)
             {
                 var args = new ImageLoadedEventArgs { Image = image, Level = level, Column = column, Row = row };
-                tmp(this, args);
+                handler(this, args);
             }
         }
 
@@ -430,11 +430,11 @@ namespace PyramidRenderer
 
         protected void OnQueuedImageError(Exception ex, int level, int column, int row)
         {
-            var tmp = QueuedImageError;
-            if (tmp != null)
+            var handler = QueuedImageError;
+            if (handler != null)
             {
                 var args = new ImageLoadErrorArgs { Exception = ex, Level = level, Column = column, Row = row };
-                tmp(this, args);
+                handler(this, args);
             }
         }
         #endregion //Image loading

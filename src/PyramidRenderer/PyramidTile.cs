@@ -643,11 +643,11 @@ namespace PyramidRenderer
                             }
                             else if (optimalLevel == level && imageExistence == ImageCacheState.NotCached)
                             {
-                                Rectangle tmp = imageRegion;
-                                tmp.Intersect(intersection);
-                                if (!RegionIsEmpty(tmp))
+                                Rectangle notPaintedRegion = imageRegion;
+                                notPaintedRegion.Intersect(intersection);
+                                if (!RegionIsEmpty(notPaintedRegion))
                                 {
-                                    regionsNotPainted.Add(tmp);
+                                    regionsNotPainted.Add(notPaintedRegion);
                                 }
 
                                 imageProvider.QueueLoad(level, column, row);
@@ -679,11 +679,11 @@ namespace PyramidRenderer
                 //draw region should not be added if testPaint is true
                 if (containsRegion && !testPaint)
                 {
-                    Rectangle tmp = imageRegion;
-                    tmp.Intersect(intersection);
-                    if (!RegionIsEmpty(tmp))
+                    Rectangle notPaintedRegion = imageRegion;
+                    notPaintedRegion.Intersect(intersection);
+                    if (!RegionIsEmpty(notPaintedRegion))
                     {
-                        regionsNotPainted.Add(tmp);
+                        regionsNotPainted.Add(notPaintedRegion);
                     }
                 }
             }
