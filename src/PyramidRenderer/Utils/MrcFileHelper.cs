@@ -223,20 +223,20 @@ namespace PyramidRenderer.Utils
         {
             this.ThrowIfNotSupportedEncoding();
 
-            var wb = this.GetOrCreateImageBuffer(width, height, this.pixelFormat.Value);
+            var partBuffer = this.GetOrCreateImageBuffer(width, height, this.pixelFormat.Value);
 
             // Copy pixels from buffer to image
-            IntPtr destPtr = wb.Buffer; // Dest bitmap location data
+            IntPtr destPtr = partBuffer.Buffer; // Dest bitmap location data
 
             var region = new Rectangle(x, y, width, height);
             for (int line = height - 1; line >= 0; line--)
             {
                 System.Runtime.InteropServices.Marshal.Copy(buffer, line * stride, destPtr, stride);
-                destPtr += wb.Stride; // Get new dest rectangle line pointer
+                destPtr += partBuffer.Stride; // Get new dest rectangle line pointer
             }
 
             // Create the ImagePart
-            return new ImageFileHelper.ImagePart(region, wb);
+            return new ImageFileHelper.ImagePart(region, partBuffer);
         }
 
         public int PixelWidth => this.header.Width;
