@@ -218,9 +218,11 @@ namespace PyramidRenderer
         /// </summary>
         private Reference<Bitmap> Render(ImageRenderer request)
         {
-            var inputs = request.GetFilesRequired().Select(file => Tuple.Create(LoadInputImage(file.Item1), file.Item2)).ToList();
+            var inputs = new List<Tuple<Reference<Bitmap>, int>>();
             try
             {
+                foreach (var file in request.GetFilesRequired())
+                    inputs.Add(Tuple.Create(LoadInputImage(file.Item1), file.Item2));
                 Bitmap output;
                 lock (compoundImageCache)
                 {
@@ -228,7 +230,15 @@ namespace PyramidRenderer
                 }
                 output = output ?? CreateImage(TileSize);
 
-                request.RenderCompoundImage(inputs.Select(input => Tuple.Create(input.Item1.Resource, input.Item2)).ToList(), output);
+                try
+                {
+                    request.RenderCompoundImage(inputs.Select(input => Tuple.Create(input.Item1.Resource, input.Item2)).ToList(), output);
+                }
+                catch
+                {
+                    output.Dispose();
+                    throw;
+                }
 
                 lock (compoundImageCache)
                 {
@@ -578,6 +588,8 @@ namespace PyramidRenderer
                 {
                     quitWorkerThreads.Set();
                     DisposeTopMostCache();
+                    if (preprocessParameters != null)
+                        preprocessParameters.PropertyChanged -= PreprocessParameters_PropertyChanged;
                 }
                 disposed = true;
             }

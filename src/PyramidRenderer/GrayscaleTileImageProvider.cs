@@ -128,15 +128,17 @@ namespace PyramidRenderer
 		{
 			if ( palette == null )
 			{
+				ColorPalette grayscalePalette;
 				using ( var bitmap = new Bitmap( 1, 1, System.Drawing.Imaging.PixelFormat.Format8bppIndexed ) )
 				{
-					palette = bitmap.Palette;
+					grayscalePalette = bitmap.Palette;
 				}
 
 				for ( int i = 0; i < 256; ++i )
 				{
-					palette.Entries[i] = Color.FromArgb( 255, i, i, i );
+					grayscalePalette.Entries[i] = Color.FromArgb( 255, i, i, i );
 				}
+				palette = grayscalePalette;
 			}
 			return palette;
 		}

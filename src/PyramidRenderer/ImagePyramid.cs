@@ -204,6 +204,8 @@ namespace PyramidRenderer
             {
                 TilesQueueRecord rec = tilesQueue[i];
                 rec.Tile.PrepareMoveImagesBatch(moveData, rec.NumLevels, rec.ToRight, rec.ToBottom, step, tilesQueue);
+                if (i > 0)
+                    rec.Tile.Dispose();
             }
 
             for (int i = moveData.Count - 1; i >= 0; i--)
@@ -594,7 +596,7 @@ namespace PyramidRenderer
                 stopwatchTotalTime.Stop();
 
                 countOfDraws++;
-                averageDrawTime = stopwatchTotalTime.ElapsedMilliseconds / countOfDraws;
+                averageDrawTime = (double)stopwatchTotalTime.ElapsedMilliseconds / countOfDraws;
             }
         }
 
@@ -616,7 +618,10 @@ namespace PyramidRenderer
         private int DetermineOptimalLevel(Rectangle srcRect, PointF[] destPoints, Graphics gfx)
         {
             PointF[] tempPoints = new PointF[] { destPoints[0], destPoints[1], destPoints[2] };
-            gfx.Transform.TransformPoints(tempPoints);
+            using (System.Drawing.Drawing2D.Matrix transform = gfx.Transform)
+            {
+                transform.TransformPoints(tempPoints);
+            }
 
             double pixelWidth = Length(tempPoints[0], tempPoints[1]) / srcRect.Width;
             return GetLevelForPixelScale(pixelWidth);
@@ -688,12 +693,13 @@ namespace PyramidRenderer
             fullFromCacheSrcTiles.Intersect(srcRect);
 
 
-            double scale = Math.Pow(0.5, Levels - 1 - optimalLevel);
+            double scale = Math.Pow(1.0 / Step, Levels - 1 - optimalLevel);
             Rectangle scaledSrcRect = ScaleRect(srcRect, scale);
 
             Rectangle fullFromCacheDestTiles = new Rectangle(left * TileSize.Width, top * TileSize.Height,
                 (maxRight - left + 1) * TileSize.Width, (maxBottom - top + 1) * TileSize.Height);
             fullFromCacheDestTiles.Intersect(scaledSrcRect);
+            Point cacheOrigin = fullFromCacheDestTiles.Location;
             fullFromCacheDestTiles.X = 0;
             fullFromCacheDestTiles.Y = 0;
 
@@ -717,7 +723,7 @@ namespace PyramidRenderer
                 Rectangle rect = ScaleRect(tileRect, scale);
                 rect.Intersect(scaledSrcRect);
 
-                rect.Offset(-left * TileSize.Width, -top * TileSize.Height);
+                rect.Offset(-cacheOrigin.X, -cacheOrigin.Y);
                 cacheGfx.FillRectangle(missingTileBrush, rect);
             }
 
@@ -728,9 +734,10 @@ namespace PyramidRenderer
 
             System.Drawing.Drawing2D.Matrix tempMatrix = new System.Drawing.Drawing2D.Matrix((RectangleF)srcRect, destPoints);
             tempMatrix.TransformPoints(cacheDestPoints);
-            gfx.Transform.TransformPoints(cacheDestPoints);
+            tempMatrix.Dispose();
 
             System.Drawing.Drawing2D.Matrix originalGfxTransform = gfx.Transform;
+            originalGfxTransform.TransformPoints(cacheDestPoints);
             gfx.ResetTransform();
 
             if (imageAttributes != null)
@@ -742,6 +749,7 @@ namespace PyramidRenderer
                 gfx.DrawImage(drawCache, cacheDestPoints, (RectangleF)cacheSrcRect, GraphicsUnit.Pixel);
             }
             gfx.Transform = originalGfxTransform;
+            originalGfxTransform.Dispose();
         }
 
         private Rectangle ScaleRect(Rectangle rect, double scale)

@@ -577,7 +577,7 @@ namespace PyramidRenderer
             {
                 DeleteCache();
 
-                var moveDirectoryName = fileSystemLocation + "_ToDelete";
+                var moveDirectoryName = fileSystemLocation + "_ToDelete_" + Guid.NewGuid().ToString("N");
                 try
                 {
                     if (System.IO.Directory.Exists(fileSystemLocation))
@@ -587,7 +587,7 @@ namespace PyramidRenderer
                     }
 
                 }
-                catch (Exception) { Log.Write("Error caught while trying to delete pyramid files.", LogSeverity.Error); }
+                catch (Exception ex) { Log.Write("Error caught while trying to delete pyramid files: " + ex.Message, LogSeverity.Error); }
             }
         }
 
@@ -730,7 +730,7 @@ namespace PyramidRenderer
             var newFilepath = GenerateFilename(newLevel, newColumn, newRow);
             lock (imageCache)
             {
-                if (oldLevel == 0 && topmostImageReference != null)
+                if ((oldLevel == 0 || newLevel == 0) && topmostImageReference != null)
                 {
                     topmostImageReference.Dispose();
                     topmostImageReference = null;
@@ -885,11 +885,14 @@ namespace PyramidRenderer
                 {
                     lock (quitLock)
                     {
-                        if (privateCache)
-                            imageCache.Dispose();
-
                         if (quitWorkerThreads != null)
                             quitWorkerThreads.Set();
+
+                        if (privateCache)
+                        {
+                            imageLoadThread.Join();
+                            imageCache.Dispose();
+                        }
                     }
                 }
                 disposed = true;

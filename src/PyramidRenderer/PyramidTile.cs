@@ -227,6 +227,7 @@ namespace PyramidRenderer
                                 }
                             }
                          }
+                        child.Dispose();
                     }
                     imageProvider.SaveImage(myBmp, level, column, row);
                 }
@@ -302,6 +303,7 @@ namespace PyramidRenderer
                     foreach (PyramidTile child in Children)
                     {
                         child.RenewImage(destRect, maxLevel);
+                        child.Dispose();
                     }
                     DrawFromChildTiles(destRect);
                 }
@@ -327,6 +329,7 @@ namespace PyramidRenderer
                     foreach (PyramidTile child in Children)
                     {
                         child.DrawImage(bitmapSource, destRect, maxLevel, this);
+                        child.Dispose();
                     }
                     DrawFromChildTiles(imageRegion);
                 }
@@ -349,6 +352,7 @@ namespace PyramidRenderer
                 foreach (PyramidTile child in Children)
                 {
                     child.CopyTo(output, srcRect, maxLevel);
+                    child.Dispose();
                 }
             }
             else
@@ -423,6 +427,7 @@ namespace PyramidRenderer
                 foreach (PyramidTile child in Children)
                 {
                     child.CopyFullResTo(output, srcRect, maxLevel);
+                    child.Dispose();
                 }
             }
             else
@@ -481,6 +486,7 @@ namespace PyramidRenderer
                 foreach (PyramidTile child in Children)
                 {
                     child.ImageChanged(rect);
+                    child.Dispose();
                 }
 
                 imageProvider.ImageChanged(level, column, row);
@@ -545,6 +551,7 @@ namespace PyramidRenderer
                     new PointF(intersection.Right, intersection.Bottom),
                     new PointF(intersection.X, intersection.Bottom)};
                 screenToImage.TransformPoints(screenPoints);
+                screenToImage.Dispose();
 
                 PointF[] clipArea = new PointF[] {
                     new PointF(gfx.VisibleClipBounds.X, gfx.VisibleClipBounds.Y),
@@ -561,6 +568,7 @@ namespace PyramidRenderer
                     foreach (PyramidTile child in Children)
                     {
                         child.Paint(optimalLevel, srcRect, destPoints, gfx, imageAttributes, regionsNotPainted, enableLoResFallback, paintedTiles, testPaint);
+                        child.Dispose();
                     }
                 }
 
@@ -727,6 +735,7 @@ namespace PyramidRenderer
                     new PointF(intersection.Right, intersection.Y),
                     new PointF(intersection.X, intersection.Bottom)};
             imageToScreen.TransformPoints(screenDestPoints);
+            imageToScreen.Dispose();
 
             if (imageAttributes != null)
             {
@@ -781,6 +790,7 @@ namespace PyramidRenderer
                     foreach (PyramidTile child in Children)
                     {
                         child.Read(selectionRect, fullResLevel, targetImage);
+                        child.Dispose();
                     }
                 }
                 else
@@ -836,9 +846,10 @@ namespace PyramidRenderer
         public void PrepareMoveImagesBatch(List<MoveTileImageRecord> batch, int numLevels, int toRight, int toBottom, int step, List<TilesQueueRecord> tilesQueue)
         {
             batch.Add(new MoveTileImageRecord(level, column, row, level + numLevels, column + toRight, row + toBottom));
-            for (int i = 0; i < Children.Count; ++i)
+            List<PyramidTile> children = Children;
+            for (int i = 0; i < children.Count; ++i)
             {
-                tilesQueue.Add(new TilesQueueRecord(Children[i], numLevels, toRight * step, toBottom * step));
+                tilesQueue.Add(new TilesQueueRecord(children[i], numLevels, toRight * step, toBottom * step));
             }
         }
 
@@ -851,6 +862,7 @@ namespace PyramidRenderer
             foreach (PyramidTile child in Children)
             {
                 child.Delete();
+                child.Dispose();
             }
         }
 

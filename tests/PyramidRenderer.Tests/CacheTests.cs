@@ -67,6 +67,13 @@ namespace PyramidRenderer.Tests
 				Assert.False(cache.IsCached("big"));
 				Assert.Null(cache.Get("big"));
 			}
+
+			// An 80 x 10 1-bit bitmap counts 100 bytes.
+			using (var cache = new PerseusBitmapCache(ItemSize))
+			{
+				Assert.True(cache.Add("bits", new Bitmap(80, 10, PixelFormat.Format1bppIndexed)));
+				Assert.Equal(100 + 1024, cache.CurrentCacheSize);
+			}
 		}
 
 		[Fact]
@@ -90,6 +97,9 @@ namespace PyramidRenderer.Tests
 						Assert.Same(c.Resource, swappedB.Resource);
 						Assert.Same(b.Resource, swappedC.Resource);
 					}
+					Assert.True(cache.Swap("b", "b"));
+					using (var swappedB = cache.Get("b"))
+						Assert.Same(c.Resource, swappedB.Resource);
 				}
 				Assert.True(cache.Remove("moved"));
 				Assert.False(cache.IsInvalid("moved"));
@@ -166,6 +176,10 @@ namespace PyramidRenderer.Tests
 					Assert.Equal(Color.FromArgb(255, 200, 200, 200), tile.Resource.Palette.Entries[200]);
 					Assert.Equal(0, tile.Resource.GetPixel(3, 3).R);
 				}
+
+				foreach (var key in cache.Keys)
+					cache.Remove(key);
+				Assert.Equal(0, cache.CurrentCacheSize);
 			}
 		}
 	}

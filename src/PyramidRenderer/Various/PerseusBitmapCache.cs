@@ -40,7 +40,7 @@ namespace PyramidRenderer.Various {
     protected override long SizeOf(Bitmap item) {
       return (item == null)
         ? ImageMemoryOverhead 
-        : (Image.GetPixelFormatSize(item.PixelFormat) / 8 * item.Width * item.Height) + ImageMemoryOverhead;
+        : ((long)Image.GetPixelFormatSize(item.PixelFormat) * item.Width * item.Height / 8) + ImageMemoryOverhead;
     }
 
     #endregion

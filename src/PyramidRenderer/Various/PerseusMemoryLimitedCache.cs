@@ -363,11 +363,11 @@ namespace PyramidRenderer.Various {
       lock (cacheSyncRoot) {
         if (cache.ContainsKey(key1) && cache.ContainsKey(key2)) {
           CacheEntry entry1 = cache[key1];
-          cache.Remove(key1);
           CacheEntry entry2 = cache[key2];
+          cache.Remove(key1);
           cache.Remove(key2);
-          cache.Add(key1, entry2);
-          cache.Add(key2, entry1);
+          cache[key1] = entry2;
+          cache[key2] = entry1;
 					OnSwapped(key1, key2);
           return true;
         }
@@ -490,7 +490,7 @@ namespace PyramidRenderer.Various {
 		#region member public IEnumerable<string> Keys
 
 		public IEnumerable<string> Keys {
-			get { return cache.Keys; }
+			get { lock (cacheSyncRoot) { return new List<string>(cache.Keys); } }
 		}
 
 		#endregion
