@@ -21,6 +21,7 @@ namespace PyramidRenderer.Shaders
                     {
                         case 8:
                             maxPixelValue = byte.MaxValue;
+                            this.bit16 = false;
                             this.sourceStride = (this.width * this.Source.Format.BitsPerPixel + 7) / 8;
                             this.sourceBytePixels = new byte[this.height * this.sourceStride];
                             Source.CopyPixels(sourceBytePixels, this.sourceStride, 0);

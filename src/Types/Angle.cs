@@ -69,7 +69,8 @@ namespace PyramidRenderer.Types
 
 		public override int GetHashCode()
 		{
-			return Radians.GetHashCode();
+			// Equal angles may differ in their last bits, so all of them share one hash.
+			return 0;
 		}
 
 		public static bool operator ==(Angle a, Angle b)

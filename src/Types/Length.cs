@@ -20,7 +20,7 @@ namespace PyramidRenderer.Types
 	{
 		#region Static methods and properties
 
-		private static Regex lengthRegex = new Regex(@"^(\d+(.\d+)?)\s*(m|mm|µm|um|nm)?$", RegexOptions.IgnoreCase);
+		private static Regex lengthRegex = new Regex(@"^(\d+([.,]\d+)?)\s*(m|mm|µm|um|nm|pm)?$", RegexOptions.IgnoreCase);
 
 		/// <summary>
 		/// Empty length constant. Beware, using Length.Empty explicitly
@@ -142,7 +142,8 @@ namespace PyramidRenderer.Types
 
 		public override int GetHashCode()
 		{
-			return base.GetHashCode();
+			// Equal lengths may differ by up to Epsilon, so all of them share one hash.
+			return 0;
 		}
 
 		public static bool operator ==(Length a, Length b)
@@ -306,6 +307,7 @@ namespace PyramidRenderer.Types
 							case "um":
 							case "µm": unit = LengthUnit.Micrometers; break;
 							case "nm": unit = LengthUnit.Nanometers; break;
+							case "pm": unit = LengthUnit.Picometers; break;
 							default: return false;
 						}
 					}

@@ -14,7 +14,7 @@ namespace System.Windows.Media.Imaging
             shrunkBitmap.Lock();
             try
             { 
-                BilinearShrinkHalfSize((byte*)(void*)bmp.BackBuffer, (byte*)(void*)shrunkBitmap.BackBuffer, bmp.PixelWidth, bmp.PixelHeight, pixelSizeBytes, bmp.BackBufferStride, zeroIsTransparent);
+                BilinearShrinkHalfSize((byte*)(void*)bmp.BackBuffer, (byte*)(void*)shrunkBitmap.BackBuffer, bmp.PixelWidth, bmp.PixelHeight, pixelSizeBytes, bmp.BackBufferStride, shrunkBitmap.BackBufferStride, zeroIsTransparent);
                 shrunkBitmap.AddDirtyRect(new Int32Rect(0, 0, shrunkBitmap.PixelWidth, shrunkBitmap.PixelHeight));
             }
             finally
@@ -24,23 +24,23 @@ namespace System.Windows.Media.Imaging
 
             return shrunkBitmap;
         }
-        private static unsafe void BilinearShrinkHalfSize(byte* srcPixels, byte* dstPixels, int widthSource, int heightSource, int pixelSizeBytes, int srcStride, bool zeroIsTransparent = false)
+        private static unsafe void BilinearShrinkHalfSize(byte* srcPixels, byte* dstPixels, int widthSource, int heightSource, int pixelSizeBytes, int srcStride, int dstStride, bool zeroIsTransparent = false)
         {
             if (pixelSizeBytes == 1)
             {
-                BilinearShrinkHalfSize8bit(srcPixels, dstPixels, widthSource, heightSource, srcStride, zeroIsTransparent);
+                BilinearShrinkHalfSize8bit(srcPixels, dstPixels, widthSource, heightSource, srcStride, dstStride, zeroIsTransparent);
             }
             else if (pixelSizeBytes == 2)
             { 
-                BilinearShrinkHalfSize16bit((ushort*)srcPixels, (ushort*)dstPixels, widthSource, heightSource, srcStride, zeroIsTransparent);
+                BilinearShrinkHalfSize16bit((ushort*)srcPixels, (ushort*)dstPixels, widthSource, heightSource, srcStride, dstStride, zeroIsTransparent);
             }
             else
             {
-                BilinearShrinkHalfSizeColor(srcPixels, dstPixels, widthSource, heightSource, pixelSizeBytes, srcStride);
+                BilinearShrinkHalfSizeColor(srcPixels, dstPixels, widthSource, heightSource, pixelSizeBytes, srcStride, dstStride);
             }
         }
 
-        private static unsafe void BilinearShrinkHalfSize16bit(ushort* srcPixels, ushort* dstPixels, int widthSource, int heightSource, int srcStride, bool zeroIsTransparent = false)
+        private static unsafe void BilinearShrinkHalfSize16bit(ushort* srcPixels, ushort* dstPixels, int widthSource, int heightSource, int srcStride, int dstStride, bool zeroIsTransparent = false)
         {
             int widthDest = widthSource / 2;
             int heightDest = heightSource / 2;
@@ -74,6 +74,7 @@ namespace System.Windows.Media.Imaging
 
             for (int y = 0; y < heightDest; y++)
             {
+                destIndex = y * (dstStride >> 1);
                 for (int x = 0; x < widthDest; x++)
                 {
                     x1 = (int)(x * xStep);
@@ -123,7 +124,7 @@ namespace System.Windows.Media.Imaging
             }
         }
 
-        private static unsafe void BilinearShrinkHalfSize8bit(byte* srcPixels, byte* dstPixels, int widthSource, int heightSource, int srcStride, bool zeroIsTransparent = false)
+        private static unsafe void BilinearShrinkHalfSize8bit(byte* srcPixels, byte* dstPixels, int widthSource, int heightSource, int srcStride, int dstStride, bool zeroIsTransparent = false)
         {
             int widthDest = widthSource / 2;
             int heightDest = heightSource / 2;
@@ -155,6 +156,7 @@ namespace System.Windows.Media.Imaging
 
             for (int y = 0; y < heightDest; y++)
             {
+                destIndex = y * dstStride;
                 for (int x = 0; x < widthDest; x++)
                 {
                     x1 = (int)(x * xStep);
@@ -204,7 +206,7 @@ namespace System.Windows.Media.Imaging
             }
         }
 
-        private static unsafe void BilinearShrinkHalfSizeColor(byte* srcPixels, byte* dstPixels, int widthSource, int heightSource, int pixelSizeBytes, int srcStride)
+        private static unsafe void BilinearShrinkHalfSizeColor(byte* srcPixels, byte* dstPixels, int widthSource, int heightSource, int pixelSizeBytes, int srcStride, int dstStride)
         {
             int widthDest = widthSource / 2;
             int heightDest = heightSource / 2;
@@ -242,6 +244,7 @@ namespace System.Windows.Media.Imaging
 
             for (int y = 0; y < heightDest; y++)
             {
+                destIndex = y * dstStride;
                 for (int x = 0; x < widthDest; x++)
                 {
                     x1 = (int)(x * xStep);

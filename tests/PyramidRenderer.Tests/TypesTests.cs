@@ -49,6 +49,9 @@ namespace PyramidRenderer.Tests
 			Assert.Equal(3, parsed.Value.Nanometers, 9);
 			Assert.False(Length.TryParse("3 km", Length.LengthUnit.Meters, out parsed));
 			Assert.Null(parsed);
+			Assert.False(Length.TryParse("12x34", Length.LengthUnit.Meters, out parsed));
+			Assert.True(Length.TryParse("7 pm", Length.LengthUnit.Meters, out parsed));
+			Assert.Equal(7, parsed.Value.Picometers, 9);
 
 			Length.LengthUnit unit;
 			Assert.True(Length.TryParseUnit(" PM ", out unit));
@@ -64,6 +67,7 @@ namespace PyramidRenderer.Tests
 			Assert.True(a + Length.FromMicrometers(1) == Length.FromMicrometers(2));
 			// Rounding in arithmetic doesn't make lengths unequal, a picometer does.
 			Assert.True(Length.FromMillimeters(0.1) + Length.FromMillimeters(0.2) == Length.FromMillimeters(0.3));
+			Assert.Equal(Length.FromMillimeters(0.3).GetHashCode(), (Length.FromMillimeters(0.1) + Length.FromMillimeters(0.2)).GetHashCode());
 			Assert.True(Length.FromPicometers(1) != Length.FromPicometers(2));
 			Assert.Equal(0.5, (2.0 / Length.FromMeters(4)).Meters, 12);
 			Assert.Equal(0.25, (1 / Length.FromMeters(4)).Meters, 12);
@@ -82,6 +86,8 @@ namespace PyramidRenderer.Tests
 			Assert.True(right + right == Angle.FromRadians(Math.PI));
 			Assert.True(right != Angle.Empty);
 			Assert.True(right.Equals(Angle.FromRadians(Math.PI / 2)));
+			Assert.True(Angle.FromRadians(0.1) + Angle.FromRadians(0.2) == Angle.FromRadians(0.3));
+			Assert.Equal(Angle.FromRadians(0.3).GetHashCode(), (Angle.FromRadians(0.1) + Angle.FromRadians(0.2)).GetHashCode());
 			Assert.Equal("90°", right.ToString());
 		}
 

@@ -63,6 +63,7 @@ namespace PyramidRenderer.Tests
 			values.Add("2.5");
 			Assert.True(values.IsArray);
 			Assert.Equal("2.5", values[1]);
+			Assert.Equal("1.5", values.ToString());
 			double d;
 			Assert.True(values.TryParseDouble(out d));
 			Assert.Equal(1.5, d);

@@ -225,13 +225,14 @@ namespace PyramidRenderer.Utils
 
 		public void OpenImageFile(string filename, bool useBioformats = false)
 		{
+			importerMode = ImporterMode.Normal;
 			NumZPlanes = 1;
 			CurrentZPlane = 0;
 			NumChannels = 1;
 			CurrentChannel = 0;
 			NumTimeFrames = 1;
 			CurrentTimeFrame = 0;
-			CurrentSeries = 0;
+			currentSeries = 0;
 			Width = null;
 			Height = null;
 			Origin = null;
@@ -288,6 +289,7 @@ namespace PyramidRenderer.Utils
 			else if (fileExtension != null && fileExtension.StartsWith(".mrc"))
 			{
 				importerMode = ImporterMode.Mrc;
+				mrc?.Dispose();
 				mrc = new MrcFileHelper(filename);
 				PixelWidth = mrc.PixelWidth;
 				PixelHeight = mrc.PixelHeight;
@@ -333,6 +335,7 @@ namespace PyramidRenderer.Utils
 			else
 			{
 				importerMode = ImporterMode.Bioformats;
+				bioFormatReader?.Dispose();
 				bioFormatReader = new BioFormatReader();
 				bioFormatReader.Initialize();
 				if (!bioFormatReader.CanRead(filename))

@@ -1425,6 +1425,8 @@ namespace PyramidRenderer.Utils
                 case ".jpg":
                     be = new JpegBitmapEncoder();
                     break;
+                default:
+                    throw new Exception("Unknown image format.");
             }
             if (be != null)
             {

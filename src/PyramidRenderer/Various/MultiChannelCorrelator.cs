@@ -202,9 +202,9 @@ namespace PyramidRenderer.Various
                                     PutChannelsTogether(imageRequest.ChannelRecords, imageRequest.MultiParams, imageRequest.Result);
                                     imageRequest.Success = true;
                                 }
-                                catch (Exception)
+                                catch (Exception ex)
                                 {
-                                    Log.Write("Exception while putting channels together", LogSeverity.Error);
+                                    Log.Write("Exception while putting channels together: " + ex, LogSeverity.Error);
                                 }
                                 finally
                                 {
@@ -404,6 +404,8 @@ namespace PyramidRenderer.Various
         {
             if (disposing && quitWorkerThreads != null)
             {
+                quitWorkerThreads.Set();
+                imageThread.Join();
                 quitWorkerThreads.Dispose();
                 quitWorkerThreads = null;
             }

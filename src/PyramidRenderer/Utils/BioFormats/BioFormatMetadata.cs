@@ -148,7 +148,7 @@ namespace PyramidRenderer.Utils.BioFormats
         }
         public override string ToString()
         {
-            return rawDataString;
+            return rawDataString ?? rawDataList?[0];
         }
     }
 }

@@ -136,8 +136,9 @@ namespace PyramidRenderer.Utils.BioFormats
             {
                 ReaderProcess.Kill();
                 ReaderProcess.WaitForExit();
-                ReaderProcess = null;
             }
+            ReaderProcess.Dispose();
+            ReaderProcess = null;
         }
 
         public int ImportBufferSizeMB
@@ -602,6 +603,8 @@ namespace PyramidRenderer.Utils.BioFormats
             {
                 string result = string.Empty;
                 byte[] chunk = new byte[4096];
+                var decoder = System.Text.Encoding.UTF8.GetDecoder();
+                char[] chars = new char[System.Text.Encoding.UTF8.GetMaxCharCount(chunk.Length)];
                 bool found = true;
                 while (found)
                 {
@@ -612,7 +615,7 @@ namespace PyramidRenderer.Utils.BioFormats
                     var bytesCount = ReaderProcess.StandardOutput.BaseStream.Read(chunk, 0, chunk.Length);
                     if (bytesCount > 0)
                     {
-                        result += System.Text.Encoding.UTF8.GetString(chunk, 0, bytesCount);
+                        result += new string(chars, 0, decoder.GetChars(chunk, 0, bytesCount, chars, 0));
                     }
                     if (result.EndsWith("\n\n"))
                     {
@@ -629,6 +632,7 @@ namespace PyramidRenderer.Utils.BioFormats
             {
                 return task.Result;
             }
+            DestroyJavaProcess();
             throw new ApplicationException("Cannot access the reader process, operation timeouted.");
         }
 
