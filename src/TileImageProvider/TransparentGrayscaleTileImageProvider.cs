@@ -87,17 +87,19 @@ namespace PyramidRenderer
 		{
 			if (palette == null)
 			{
+				ColorPalette transparentPalette;
 				using (var bitmap = new Bitmap(1, 1, System.Drawing.Imaging.PixelFormat.Format8bppIndexed))
 				{
-					palette = bitmap.Palette;
+					transparentPalette = bitmap.Palette;
 				}
 
-				palette.Entries[0] = System.Drawing.Color.FromArgb(0, 0, 0, 0);
+				transparentPalette.Entries[0] = System.Drawing.Color.FromArgb(0, 0, 0, 0);
 
 				for (var i = 1; i < 256; i++)
 				{
-					palette.Entries[i] = System.Drawing.Color.FromArgb(255, i, i, i);
+					transparentPalette.Entries[i] = System.Drawing.Color.FromArgb(255, i, i, i);
 				}
+				palette = transparentPalette;
 			}
 
 			return palette;

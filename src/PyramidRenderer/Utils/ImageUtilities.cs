@@ -1284,18 +1284,20 @@ namespace PyramidRenderer.Utils
         {
             if (grayscalePalette == null)
             {
+                ColorPalette palette;
                 // Create Bitmap object - its pixelFormat
                 // Indexed = 8 bits per pixel - acts as 8-bit grayscale
                 using (Bitmap b = new Bitmap(1, 1, PixelFormat.Format8bppIndexed))
                 {
                     // Get the palette from Bitmap object
-                    grayscalePalette = b.Palette;
+                    palette = b.Palette;
                 }
 
                 for (int i = 0; i < 256; i++)
                 {
-                    grayscalePalette.Entries[i] = Color.FromArgb(255, i, i, i);
+                    palette.Entries[i] = Color.FromArgb(255, i, i, i);
                 }
+                grayscalePalette = palette;
             }
 
             return grayscalePalette;

@@ -73,12 +73,14 @@ namespace PyramidRenderer.Various {
 
     private ColorPalette CreateGrayscalePalette() {
       if (palette == null) {
+        ColorPalette grayscalePalette;
         using (Bitmap indexedBmp = new Bitmap(1, 1, PixelFormat.Format8bppIndexed)) {
-          palette = indexedBmp.Palette;
+          grayscalePalette = indexedBmp.Palette;
         }
         for (int n = 0; n < 256; n++) {
-          palette.Entries[n] = System.Drawing.Color.FromArgb(255, n, n, n);
+          grayscalePalette.Entries[n] = System.Drawing.Color.FromArgb(255, n, n, n);
         }
+        palette = grayscalePalette;
       }
       return palette;
     }
