@@ -364,8 +364,6 @@ namespace PyramidRenderer.Various {
         if (cache.ContainsKey(key1) && cache.ContainsKey(key2)) {
           CacheEntry entry1 = cache[key1];
           CacheEntry entry2 = cache[key2];
-          cache.Remove(key1);
-          cache.Remove(key2);
           cache[key1] = entry2;
           cache[key2] = entry1;
 					OnSwapped(key1, key2);
